@@ -20,17 +20,6 @@ namespace SoldeRio
 {
     public partial class MainWindow : Window
     {
-        private sealed class WaitingIncomingCall(SIPServerUserAgent serverCall, string displayNumber, bool callWaiting)
-        {
-            /// <summary>
-            /// Holds the server agent of a call that arrived while another was active, with the
-            /// number shown for it and whether it is a call-waiting offer.
-            /// </summary>
-            public SIPServerUserAgent ServerCall { get; } = serverCall;
-            public string DisplayNumber { get; } = displayNumber;
-            public bool CallWaiting { get; } = callWaiting;
-        }
-
         /// <summary>Liest die gespeicherte Wartemusik aus der Registry; ohne Eintrag gilt
         /// die mitgelieferte Datei, sofern vorhanden.</summary>
         private void LoadHoldMusicSetting()
@@ -226,7 +215,7 @@ namespace SoldeRio
                     entry.Number,
                     DisplayNumber(entry.Number),
                     name,
-                    entry.Direction == CallDirection.Incoming ? "←" : "→",
+                    entry.Direction == CallHistoryDirection.Incoming ? "←" : "→",
                     entry.StartedAt.ToString("dd.MM.yy HH:mm")));
             }
             _recentCalls = list;
@@ -769,7 +758,7 @@ namespace SoldeRio
             UpdateInfo? update;
             try
             {
-                update = await QueryLatestVersionAsync();
+                update = await FetchUpdateInfoAsync();
             }
             catch (Exception ex)
             {
@@ -809,7 +798,7 @@ namespace SoldeRio
                 UpdateInfo? update;
                 try
                 {
-                    update = await QueryLatestVersionAsync();
+                    update = await FetchUpdateInfoAsync();
                 }
                 catch (Exception ex)
                 {

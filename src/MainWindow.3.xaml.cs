@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var status = SipNotifyEvaluator.TryGetFinalStatus(body);
+                var status = GetSipFragmentStatusCode(body);
                 AppendDiagnostic($"ATTENDED TRANSFER NOTIFY{(status is null ? string.Empty : $" {status.Value}")}: {SipDiagnosticFormatter.FormatBody(body)}");
                 if (status is >= 200 and < 300) transferCompleted.TrySetResult(status.Value);
             }
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
             IncomingCallPanel.Visibility = Visibility.Visible;
             UpdateWindowSize();
             SetCallStatus($"Eingehender Anruf von {callerDisplayName}.");
-            StartIncomingAlert(callerDisplayName, waitingInConference: false, callerLocation);
+            StartIncomingAlert(callerDisplayName, callAlreadyActive: false, callerLocation);
         });
     }
 
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
         {
             AppendDiagnostic($"Anklopfender Anruf von {contact.Display}; Auswahl Konferenz, Privat oder Ablehnen wird angezeigt.");
             SetCallStatus($"{contact.Display} ruft während der Konferenz an.");
-            StartIncomingAlert(contact.Display, waitingInConference: true, UnknownCallerLocation(incomingNumber));
+            StartIncomingAlert(contact.Display, callAlreadyActive: true, UnknownCallerLocation(incomingNumber));
         });
     }
 

@@ -790,7 +790,7 @@ public partial class MainWindow : Window
             _incomingCall = null;
             _activeIncomingCall = null;
             ReleaseMixedMediaSession(_mediaSession, "SIP wird beendet");
-            EndFsRdpBridgeAsync();
+            _ = EndFsRdpBridgeAsync(null);
             _conferenceAudioMixer?.Dispose();
             _conferenceAudioMixer = null;
             _registrationAgent = null;

@@ -35,11 +35,4 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         // Changing this entropy string makes previously protected stored passwords unreadable.
         PasswordEntropy = Encoding.UTF8.GetBytes("SoldeRio.RegistryPassword.v1");
     }
-
-    private sealed record RecentCallItem(
-        string Number,
-        string NumberText,
-        string Name,
-        string DirectionArrow,
-        string Timestamp);
 }

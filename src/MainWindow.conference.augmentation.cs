@@ -107,6 +107,21 @@ public partial class MainWindow
         }
     }
 
+    private ConferenceRowState ResolveConferenceState(string contactKey, bool connected, bool dialing)
+    {
+        if (dialing) return ConferenceRowState.Dialing;
+        if (!connected) return ConferenceRowState.Idle;
+        // While a private call exists, the party in private focus talks privately and every other
+        // connected party is held.
+        if (_privateCall is not null)
+        {
+            return _privateFocus is not null && ReferenceEquals(SessionForContactKey(contactKey), _privateFocus)
+                ? ConferenceRowState.Private
+                : ConferenceRowState.Held;
+        }
+        return ConferenceRowState.Connected;
+    }
+
     private void ConferenceFilterTextBox_TextChanged(object sender, TextChangedEventArgs e) => RefreshConferenceContacts();
 
     private void AddConferenceContactRow(ContactEntry contact, ConferenceRowState state)
@@ -380,9 +395,9 @@ public partial class MainWindow
             _conferenceAudioMixer.TextMessageTransmissionCompleted += ConferenceAudioMixer_TextMessageTransmissionCompleted;
             _conferenceAudioMixer.TextCapabilityDetected += ConferenceAudioMixer_TextCapabilityDetected;
         }
-        // A missing account is treated as a non-Standard profile, so the session's second argument
-        // is true unless the active account is Standard.
-        var session = _conferenceAudioMixer.CreateSession(label, (_activeAccount?.Profile ?? SipRouterProfile.FritzBox) != SipRouterProfile.Standard);
+        // A missing account counts as the FritzBox profile, so the session's second argument
+        // (plain SDP) is true only for an active account with another profile.
+        var session = _conferenceAudioMixer.CreateSession(label, (_activeAccount?.Profile ?? SipRouterProfile.FritzBox) != SipRouterProfile.FritzBox);
         session.OnAudioFormatsNegotiated += formats => AppendDiagnostic($"Mixer-Codec für {label}: {string.Join(", ", formats.Select(format => format.Codec))}");
         return session;
     }
@@ -463,9 +478,9 @@ public partial class MainWindow
         userAgent.ClientCallRinging += CallRinging;
         try
         {
-            // Accounts with a non-Standard profile build the call descriptor from the account.
+            // Accounts with a profile other than FritzBox build the call descriptor from the account.
             // Otherwise the credentials typed into the window are used.
-            bool connected = _activeAccount is { Profile: not SipRouterProfile.Standard }
+            bool connected = _activeAccount is { Profile: not SipRouterProfile.FritzBox }
                 ? await userAgent.Call(SipRouterProfiles.CreateStandardCall(_activeAccount, destination), mediaSession)
                 : await userAgent.Call(destination, UsernameTextBox.Text.Trim(), PasswordInput.Password, mediaSession);
             // A connected call with no answer response received is treated as having no acoustic

@@ -28,9 +28,9 @@ using Windows = System.Windows;
 using Controls = System.Windows.Controls;
 
 namespace SoldeRio;
-public partial class MainWindow : Windows.Window
+public partial class MainWindow : System.Windows.Window
 {
-    private sealed partial record ConferenceLeg
+    private sealed partial record ConferenceLeg(ContactEntry Contact, SIPUserAgent UserAgent, VoIPMediaSession MediaSession, Guid HistoryId)
     {
     }
     /// <summary>

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     private static readonly TimeSpan SoldeRioProbeTimeout = TimeSpan.FromSeconds(8);
     private const int HangupToneSampleRate = 44100;
     private static readonly TimeSpan HangupToneDebounce = TimeSpan.FromMilliseconds(250);
-    private static readonly byte[] HangupToneSamples = CreateHangupToneSamples();
+    private static readonly byte[] HangupToneSamples = CreateHangupTone();
     private static readonly SolidColorBrush CallButtonBrush = WpfObjectFactory.FrozenColor(0, 232, 121);
     private static readonly SolidColorBrush MergeButtonBrush = WpfObjectFactory.FrozenColor(0, 120, 212);
     private SIPSorcery.Media.VoIPMediaSession? _privateFocus;
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
     private List<RecentCallItem> _recentCalls = new();
     private bool _suppressRecentCallsFilter;
     private const int RingbackSampleRate = 8000;
-    private static readonly byte[] RingbackSamples = CreateRingbackSamples();
+    private static readonly byte[] RingbackSamples = CreateRingbackCycle();
     private WaveOut? _ringbackOutput;
     private string? _unknownCallerNumber;
     private const string UpdatePlatform = "windows-x64";
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
     private WaitingIncomingCall? _waitingIncomingCall;
     private PrivateCall? _privateCall;
     private string? _effectiveSipServer;
-    private SipRouterProfile _routerProfile = SipRouterProfiles.Auto;
+    private SipRouterProfile _routerProfile = SipRouterProfile.FritzBox;
     private SipAccount? _activeAccount;
     private bool _registered;
     private bool _registrationInProgress;
@@ -156,6 +156,14 @@ public partial class MainWindow : Window
     private readonly HashSet<VoIPMediaSession> _fsRdpConnecting = new();
     private readonly HashSet<VoIPMediaSession> _fsRdpExcluded = new();
     private readonly Dictionary<string, ConferenceLeg> _conferenceLegs = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, ContactEntry> _conferenceDialing = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, PendingConferenceCall> _pendingConferenceCalls = new(StringComparer.Ordinal);
+    private readonly List<ContactEntry> _contacts = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<CallHistoryViewItem> _callHistoryItems = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<AcousticMessageViewItem> _acousticMessages = new();
+    private readonly HashSet<VoIPMediaSession> _ringingSessions = new();
+    private readonly System.Diagnostics.Stopwatch _callDuration = new();
+    private DateTime _lastHangupToneUtc;
     private readonly System.Windows.Threading.DispatcherTimer _callDurationTimer;
     private NotifyIcon? _trayIcon;
     private DrawingIcon? _trayIconImage;
@@ -192,6 +200,33 @@ public partial class MainWindow : Window
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool GetWindowRect(nint windowHandle, out NativeWindowRect rectangle);
+
+    public MainWindow()
+    {
+        // The timer exists before the markup is loaded, because handlers raised while loading may
+        // already stop it.
+        _callDurationTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _callDurationTimer.Tick += (_, _) => UpdateCallDurationDisplay();
+        InitializeComponent();
+        CallHistoryListBox.ItemsSource = _callHistoryItems;
+        AcousticMessageList.ItemsSource = _acousticMessages;
+
+        // The device lists must exist before LoadCredentials selects the stored devices.
+        LoadAudioDevices();
+        LoadCredentials();
+        LoadContacts();
+        LoadHoldMusicSetting();
+        LoadFsRdpSettings();
+        InitializeRecentCalls();
+        CallHistory.Changed += CallHistory_Changed;
+        ReloadCallHistory();
+        InitialiseTrayIcon();
+        StartUpdateChecks();
+        ApplyRouterProfileToUi();
+        // From here on, changes of the device and ringtone controls are the user's and are saved.
+        _audioSettingsLoaded = true;
+        AppendDiagnostic("Akustiktext-Selbsttest: " + AcousticTextModem.RunSelfTest());
+    }
 
     private void LoadFsRdpSettings()
     {

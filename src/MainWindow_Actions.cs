@@ -313,7 +313,7 @@ namespace SoldeRio;
 
             foreach (CallHistoryEntry entry in CallHistory.Load())
             {
-                Contact? contact = FindContact(entry.Number);
+                ContactEntry? contact = FindContact(entry.Number);
                 CallHistoryViewItem viewItem = CallHistoryViewItem.FromEntry(entry, contact?.Name);
                 // A typed filter matches name or number text. It also matches digits after
                 // normalizing both sides. For example, filter "(030) 12" becomes "03012", which
