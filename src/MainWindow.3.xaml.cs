@@ -121,6 +121,120 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Merges a private call when that is possible; otherwise the number joins a running or ringing
+    /// call as a conference leg, or becomes the primary call.
+    /// </summary>
+    private async void CallButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (CanMergePrivateCall)
+        {
+            MergePrivateCallIntoConference(false);
+            return;
+        }
+
+        var destination = DestinationTextBox.Text.Trim();
+        var number = NormalizeDialNumber(destination);
+        if (number.Length == 0 || !IsValidDialText(destination))
+        {
+            FlashInvalidDestinationNumber();
+            return;
+        }
+
+        if (HasConnectedCalls || HasPendingCalls)
+        {
+            await AddConferenceLegAsync(FindContact(destination) ?? new ContactEntry(number, destination, destination));
+            return;
+        }
+
+        if (_phone is null || _effectiveSipServer is null)
+        {
+            SetCallStatus("Bitte zuerst anmelden.");
+            return;
+        }
+
+        await CallPrimaryAsync(_phone, destination, number);
+    }
+
+    private async Task CallPrimaryAsync(SIPUserAgent phone, string destination, string number)
+    {
+        var display = GetContactDisplay(destination);
+        _callPending = true;
+        _pendingCallNumber = destination;
+        SetHangupPendingVisual(true);
+        var historyId = CallHistory.Begin(CallHistoryDirection.Outgoing, destination, FindContact(destination)?.Name ?? destination);
+        _primaryCallHistoryId = historyId;
+        UpdateAggregateCallControls();
+        UpdateTrayIcon();
+        RefreshConferenceContacts();
+        SetCallStatus($"Rufe {display} an …");
+
+        var mediaSession = CreateMixedMediaSession(display);
+        _mediaSession = mediaSession;
+        // Ringing arrives on a SIP thread; Invoke keeps the local tone's start ahead of the stop
+        // below.
+        void Ringing(ISIPClientUserAgent _, SIPResponse? __) => Dispatcher.Invoke(() =>
+        {
+            if (_primaryCallHistoryId == historyId) StartLocalRingback(mediaSession);
+        });
+        phone.ClientCallRinging += Ringing;
+        var connected = false;
+        try
+        {
+            var uri = $"sip:{number}@{_effectiveSipServer}";
+            AppendDiagnostic($"Ausgehender Anruf: {display}, {uri}");
+            connected = await CallWithAcousticTextCapabilityAsync(phone, uri, mediaSession, display);
+        }
+        catch (Exception ex)
+        {
+            AppendDiagnostic($"Anruf an {display} fehlgeschlagen: {ex.GetType().Name}: {ex.Message}");
+        }
+        finally
+        {
+            phone.ClientCallRinging -= Ringing;
+            StopLocalRingback(mediaSession);
+        }
+
+        // A call that was cancelled meanwhile has already been logged and reset by the cancel;
+        // the history id then no longer belongs to the primary call.
+        var current = _primaryCallHistoryId == historyId;
+        if (connected && current)
+        {
+            _callPending = false;
+            _pendingCallNumber = null;
+            SetHangupPendingVisual(false);
+            _callActive = true;
+            _primaryCallNumber = destination;
+            _hangupWithoutTransferAfterFailure = false;
+            CallHistory.MarkConnected(historyId);
+            StartCallDuration(destination);
+            SetCallStatus($"Verbunden mit {display}.");
+        }
+        else
+        {
+            if (connected)
+            {
+                phone.Hangup();
+            }
+
+            if (current)
+            {
+                CallHistory.Complete(historyId, CallHistoryResult.Failed);
+                _primaryCallHistoryId = null;
+                _callPending = false;
+                _pendingCallNumber = null;
+                SetHangupPendingVisual(false);
+                SetCallStatus($"{display} wurde nicht erreicht.");
+            }
+
+            ReleaseMixedMediaSession(mediaSession, "Anruf nicht verbunden");
+        }
+
+        UpdateAggregateCallControls();
+        UpdateTrayIcon();
+        RefreshConferenceContacts();
+    }
+
+    /// <summary>
     /// Handover is offered only in one narrow case. The router profile must use star-star internal
     /// numbers, with exactly one active primary dialog to an external number and exactly one
     /// connected conference leg to an internal number. Nothing may be ringing, waiting or already

@@ -45,6 +45,158 @@ public partial class MainWindow : Window
 
     private void SetCallStatus(string text) => CallStatusText.Text = text;
 
+    private async void RegisterButton_Click(object sender, RoutedEventArgs e) => await RegisterAsync();
+
+    /// <summary>
+    /// Builds the account from the profile and the fields, creates the SIP transport and the phone's
+    /// user agent, and starts the registration; its outcome arrives through the agent's events.
+    /// </summary>
+    private async Task RegisterAsync()
+    {
+        if (_registered || _registrationInProgress)
+        {
+            return;
+        }
+
+        var server = ServerTextBox.Text.Trim();
+        var username = UsernameTextBox.Text.Trim();
+        var password = PasswordInput.Password;
+        if (server.Length == 0) FlashInvalidTextBox(ServerTextBox);
+        if (username.Length == 0) FlashInvalidTextBox(UsernameTextBox);
+        if (password.Length == 0) FlashInvalidTextBox(PasswordInput);
+        if (server.Length == 0 || username.Length == 0 || password.Length == 0)
+        {
+            SetCallStatus("Bitte Server, Benutzername und Kennwort eintragen.");
+            return;
+        }
+
+        // A transport left from an earlier attempt is released first, so only one exists.
+        if (_sipTransport is not null)
+        {
+            ShutdownSip();
+        }
+
+        var account = new SipAccount(_routerProfile, server, username, AuthUsernameTextBox.Text, password);
+        _registrationInProgress = true;
+        SetRegistrationState(false, $"Anmeldung {SipRouterProfiles.ToPhrase(account.Profile)} …", WpfObjectFactory.FrozenColor(225, 172, 23));
+        AppendDiagnostic($"Anmeldung als {username} bei {server} ({SipRouterProfiles.DisplayName(account.Profile)}).");
+        await WarnIfServerOutsideLanAsync(account);
+
+        try
+        {
+            var transport = new SIPTransport();
+            _sipTransport = transport;
+            transport.AddSIPChannel(new SIPUDPChannel(new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0)));
+            // Every request and response announces the acoustic text capability.
+            transport.CustomiseRequestHeader = (_, _, request) => AddAcousticTextCapability(request.Header, false);
+            transport.CustomiseResponseHeader = (_, _, response) => AddAcousticTextCapability(response.Header, true);
+            transport.SIPTransportRequestReceived += HandleSipTransportRequestReceived;
+            _phone = CreatePrimaryUserAgent(transport);
+            _effectiveSipServer = account.Server;
+            _activeAccount = account;
+
+            var registration = SipRouterProfiles.CreateStandardRegistration(transport, account, RegistrationExpirySeconds);
+            registration.RegistrationSuccessful += (_, _) =>
+                Dispatcher.BeginInvoke(() => OnRegistrationSucceeded(registration, account));
+            registration.RegistrationFailed += (_, response, error) =>
+                Dispatcher.BeginInvoke(() => OnRegistrationFailed(registration, account, response, error, final: true));
+            registration.RegistrationTemporaryFailure += (_, response, error) =>
+                Dispatcher.BeginInvoke(() => OnRegistrationFailed(registration, account, response, error, final: false));
+            _registrationAgent = registration;
+            registration.Start();
+        }
+        catch (Exception ex)
+        {
+            AppendDiagnostic($"SIP konnte nicht gestartet werden: {ex.GetType().Name}: {ex.Message}");
+            _registrationInProgress = false;
+            ShutdownSip();
+            SetRegistrationState(false, "Nicht angemeldet", WpfObjectFactory.FrozenColor(209, 60, 60));
+            SetCallStatus($"SIP konnte nicht gestartet werden: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// The FRITZ!Box and Speedport profiles expect the router in the local network; a server that
+    /// resolves to no private address is only reported in the diagnostics.
+    /// </summary>
+    private async Task WarnIfServerOutsideLanAsync(SipAccount account)
+    {
+        if (account.Profile == SipRouterProfile.Provider)
+        {
+            return;
+        }
+
+        try
+        {
+            var addresses = await System.Net.Dns.GetHostAddressesAsync(account.Domain);
+            if (!addresses.Any(IsPrivateAddress))
+            {
+                AppendDiagnostic($"{account.Domain} liegt nicht im lokalen Netz ({string.Join(", ", addresses.Select(address => address.ToString()))}). " +
+                                 SipRouterProfiles.TimeoutHint(account.Profile));
+            }
+        }
+        catch (Exception ex)
+        {
+            AppendDiagnostic($"{account.Domain} ließ sich nicht auflösen: {ex.Message}");
+        }
+    }
+
+    private void OnRegistrationSucceeded(SIPRegistrationUserAgent registration, SipAccount account)
+    {
+        // Events of an agent that was replaced or stopped meanwhile are ignored.
+        if (!ReferenceEquals(registration, _registrationAgent))
+        {
+            return;
+        }
+
+        _registrationInProgress = false;
+        // The agent reports every renewal; the login is saved on the first success only.
+        if (!_registered)
+        {
+            AppendDiagnostic($"Registrierung erfolgreich: {account.Username}@{account.Domain}.");
+            SaveCredentials(account.Server, account.Username, account.Password);
+            SetCallStatus("Bereit für Anrufe.");
+        }
+
+        SetRegistrationState(true, $"Angemeldet {SipRouterProfiles.AtPhrase(account.Profile)}", WpfObjectFactory.FrozenColor(23, 147, 74));
+    }
+
+    /// <summary>
+    /// A response means the registrar refused; none means it did not answer in time. After a final
+    /// failure the SIP objects are released unless calls still run on them.
+    /// </summary>
+    private void OnRegistrationFailed(SIPRegistrationUserAgent registration, SipAccount account, SIPResponse? response, string error, bool final)
+    {
+        if (!ReferenceEquals(registration, _registrationAgent))
+        {
+            return;
+        }
+
+        _registrationInProgress = false;
+        var profile = account.Profile;
+        AppendDiagnostic($"Registrierung {SipRouterProfiles.ToPhrase(profile)} fehlgeschlagen: {FormatResponse(response)}; {error}");
+        var text = response is null
+            ? $"Keine Antwort {SipRouterProfiles.FromPhrase(profile)}"
+            : $"{SipRouterProfiles.Nominative(profile)} lehnt die Anmeldung ab";
+        if (final && !HasConnectedCalls && !HasPendingCalls)
+        {
+            ShutdownSip();
+        }
+
+        SetRegistrationState(false, text, WpfObjectFactory.FrozenColor(209, 60, 60));
+        SetCallStatus(response is null
+            ? SipRouterProfiles.TimeoutHint(profile)
+            : $"{text}: {FormatResponse(response)}. Benutzername und Kennwort prüfen.");
+    }
+
+    private void UnregisterButton_Click(object sender, RoutedEventArgs e)
+    {
+        var profile = _activeAccount?.Profile ?? _routerProfile;
+        ShutdownSip(unregister: true);
+        SetRegistrationState(false, $"Abgemeldet {SipRouterProfiles.FromPhrase(profile)}", WpfObjectFactory.FrozenColor(209, 60, 60));
+        SetCallStatus("Abgemeldet.");
+    }
+
     private void RouterProfileComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Selection can change while XAML is still loading, before later named elements exist;

@@ -100,6 +100,7 @@ public partial class MainWindow : Window
     private static readonly string BundledHoldMusicPath = Path.Combine(AppContext.BaseDirectory, "hold.mp3");
     private short[]? _holdMusicSamples;
     private const int RecentCallsShownUnfiltered = 15;
+    private const int RegistrationExpirySeconds = 300;
     private List<RecentCallItem> _recentCalls = new();
     private bool _suppressRecentCallsFilter;
     private const int RingbackSampleRate = 8000;
@@ -213,7 +214,7 @@ public partial class MainWindow : Window
 
         // The device lists must exist before LoadCredentials selects the stored devices.
         LoadAudioDevices();
-        LoadCredentials();
+        var loginStored = LoadCredentials();
         LoadContacts();
         LoadHoldMusicSetting();
         LoadFsRdpSettings();
@@ -226,6 +227,12 @@ public partial class MainWindow : Window
         // From here on, changes of the device and ringtone controls are the user's and are saved.
         _audioSettingsLoaded = true;
         AppendDiagnostic("Akustiktext-Selbsttest: " + AcousticTextModem.RunSelfTest());
+
+        // A complete stored login registers by itself.
+        if (loginStored)
+        {
+            _ = RegisterAsync();
+        }
     }
 
     private void LoadFsRdpSettings()

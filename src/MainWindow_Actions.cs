@@ -721,7 +721,7 @@ namespace SoldeRio;
             SetCallStatus("Bitte eine gültige Rufnummer eingeben.");
         }
 
-        private static void FlashInvalidTextBox(System.Windows.Controls.TextBox textBox)
+        private static void FlashInvalidTextBox(System.Windows.Controls.Control textBox)
         {
             // A fresh brush is created on every call so the animation never touches a shared
             // brush. FillBehavior.Stop returns it to white afterwards.
