@@ -20,16 +20,10 @@ public partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var autostart = e.Args.Contains(AutostartArgument, StringComparer.OrdinalIgnoreCase);
         _activation = new EventWaitHandle(false, EventResetMode.AutoReset, ActivationEventName, out var firstInstance);
         if (!firstInstance)
         {
-            // A start at logon while SoldeRio already runs leaves the running window as it is.
-            if (!autostart)
-            {
-                _activation.Set();
-            }
-
+            _activation.Set();
             Shutdown();
             return;
         }
@@ -43,7 +37,7 @@ public partial class App : System.Windows.Application
             null,
             Timeout.Infinite,
             executeOnlyOnce: false);
-        if (autostart)
+        if (e.Args.Contains(AutostartArgument, StringComparer.OrdinalIgnoreCase))
         {
             window.StartInBackground();
         }
