@@ -18,7 +18,6 @@ using NAudio.Wave;
 using PhoneNumbers;
 using SIPSorcery.Media;
 using SIPSorcery.Net;
-using SIPSorcery.Sys;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using WinForms = System.Windows.Forms;

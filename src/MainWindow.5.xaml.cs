@@ -15,7 +15,6 @@ using Drawing2D = System.Drawing.Drawing2D;
 using Imaging = System.Drawing.Imaging;
 using NAudio.Wave;
 using Microsoft.Win32;
-using SIPSorcery;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
