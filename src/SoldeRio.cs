@@ -157,6 +157,8 @@ internal static class SipRouterProfiles
         var trimmed = server.Trim();
         if (Uri.TryCreate(trimmed, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.Host))
             return uri.Host;
+        // "sip:host" has no authority part, so Uri finds no host in it; its scheme is dropped here.
+        if (trimmed.StartsWith("sip:", StringComparison.OrdinalIgnoreCase)) trimmed = trimmed[4..];
 
         // Drops URI parameters such as ";transport=udp", so "fritz.box:5060;transport=udp" yields
         // "fritz.box:5060" before the port is stripped.
