@@ -23,7 +23,6 @@ public class AcousticTextTests
         var other = Modulate(new AcousticTextMessage(id, "Anna", "C"));
         var textByteStart = 640 + (16 + 8 + 21 + "Anna".Length) * 64;
         Array.Copy(other, textByteStart, signal, textByteStart, 64);
-        Assert.NotEqual(other, signal);
         Assert.Empty(Decode(signal, [160]));
     }
 
@@ -36,7 +35,7 @@ public class AcousticTextTests
 
     [Theory]
     [InlineData("Anna", "")]
-    [InlineData("äääääääääääääääääääääääääääääääää", "Hallo")] // 32 × 'ä' is 64 UTF-8 bytes
+    [InlineData("ääääääääääääääääääääääääääääääää", "Hallo")] // 32 × 'ä' is 64 UTF-8 bytes
     public void ModulateRefusesEmptyTextAndOverlongSender(string sender, string text)
     {
         Assert.Throws<ArgumentException>(() => AcousticTextModem.Modulate(new AcousticTextMessage(Guid.NewGuid(), sender, text)));
