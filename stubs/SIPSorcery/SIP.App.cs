@@ -132,8 +132,12 @@ public class SIPUserAgent : IDisposable
 
     public Task SendDtmf(byte key) => throw new InvalidOperationException("No call is active to send DTMF on.");
 
-    /// <summary>A transfer needs an established dialogue; there never is one.</summary>
-    public Task<bool> AttendedTransfer(SIPDialogue transferee, TimeSpan timeout, CancellationToken ct, string[]? customHeaders = null)
+    /// <summary>
+    /// A transfer needs an established dialogue; there never is one. The program also hands over
+    /// the credentials for a challenged REFER, after the custom headers, so this takes them too.
+    /// </summary>
+    public Task<bool> AttendedTransfer(SIPDialogue transferee, TimeSpan timeout, CancellationToken ct, string[]? customHeaders = null,
+        string? username = null, string? password = null)
         => Task.FromResult(false);
 
     public void Dispose() { }
