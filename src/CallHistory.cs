@@ -41,12 +41,18 @@ internal static class CallHistory
     public static void MarkConnected(Guid id) =>
         Update(entries => Replace(entries, id, entry => entry with { ConnectedAt = DateTime.Now }));
 
-    /// <summary>Sets the result and the end; a null id (no call recorded) does nothing.</summary>
+    /// <summary>
+    /// Sets the result and the end of a call in progress; a null id (no call recorded) does
+    /// nothing. The first outcome stands: a call the user cancelled stays cancelled when its
+    /// attempt ends later as failed.
+    /// </summary>
     public static void Complete(Guid? id, CallHistoryResult result)
     {
         if (id is { } value)
         {
-            Update(entries => Replace(entries, value, entry => entry with { Result = result, EndedAt = DateTime.Now }));
+            Update(entries => Replace(entries, value, entry => entry.Result == CallHistoryResult.InProgress
+                ? entry with { Result = result, EndedAt = DateTime.Now }
+                : entry));
         }
     }
 
@@ -64,7 +70,13 @@ internal static class CallHistory
             return false;
         }
 
-        entries[index] = change(entries[index]);
+        CallHistoryEntry changed = change(entries[index]);
+        if (changed == entries[index])
+        {
+            return false;
+        }
+
+        entries[index] = changed;
         return true;
     }
 

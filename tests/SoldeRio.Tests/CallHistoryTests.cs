@@ -73,7 +73,7 @@ public sealed class CallHistoryTests : IDisposable
     }
 
     [Fact]
-    public void ChangedIsRaisedForEachChangeAndANullIdCompletesNothing()
+    public void ChangedIsRaisedForEachChangeAndOnlyTheFirstOutcomeCompletesACall()
     {
         int changes = 0;
         void OnChanged() => changes++;
@@ -85,8 +85,13 @@ public sealed class CallHistoryTests : IDisposable
             Assert.Equal(1, changes);
             Assert.Equal(CallHistoryResult.InProgress, CallHistory.Load().Single().Result);
 
-            CallHistory.Complete(id, CallHistoryResult.Completed);
+            CallHistory.Complete(id, CallHistoryResult.Cancelled);
             Assert.Equal(2, changes);
+
+            // A later outcome of the same call changes nothing: the first one stands.
+            CallHistory.Complete(id, CallHistoryResult.Failed);
+            Assert.Equal(2, changes);
+            Assert.Equal(CallHistoryResult.Cancelled, CallHistory.Load().Single().Result);
         }
         finally
         {
