@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using FsCSDMO;
+using FsRdpClient.Core;
 using FsRdpClient.Core.Connection;
 using FsRdpClient.Core.LocalControl;
 using FsRdpClient.Core.Rooms;
