@@ -57,7 +57,9 @@ internal sealed class FsRdpBridgeLeg(string displayName) : IRoomAudioPort, IAsyn
         }
 
         _token = Convert.FromHexString(parts[1]);
+        // The media go to the address the control connection reached, as IPv4 when it came mapped.
         var server = ((IPEndPoint)_control.Client.RemoteEndPoint!).Address;
+        server = server.IsIPv4MappedToIPv6 ? server.MapToIPv4() : server;
         _media = new UdpClient(server.AddressFamily);
         _media.Connect(server, target.MediaPort);
         _loops = Task.WhenAll(WatchControlAsync(stream), ReceiveMediaAsync(_media));
