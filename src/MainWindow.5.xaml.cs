@@ -15,7 +15,6 @@ using Drawing2D = System.Drawing.Drawing2D;
 using Imaging = System.Drawing.Imaging;
 using NAudio.Wave;
 using Microsoft.Win32;
-using SIPSorcery;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
@@ -790,7 +789,7 @@ public partial class MainWindow : Window
             _incomingCall = null;
             _activeIncomingCall = null;
             ReleaseMixedMediaSession(_mediaSession, "SIP wird beendet");
-            EndFsRdpBridgeAsync();
+            _ = EndFsRdpBridgeAsync(null);
             _conferenceAudioMixer?.Dispose();
             _conferenceAudioMixer = null;
             _registrationAgent = null;
