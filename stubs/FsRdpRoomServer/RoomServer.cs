@@ -89,7 +89,7 @@ public sealed class RoomServer : IAsyncDisposable
             var line = await reader.ReadLineAsync(timeout.Token);
             request = line is null ? null : JsonSerializer.Deserialize<JoinRequest>(line, JsonSerializerOptions.Web);
         }
-        catch (Exception exception) when (exception is IOException or JsonException or OperationCanceledException)
+        catch (Exception exception) when (exception is IOException or JsonException or OperationCanceledException or ObjectDisposedException)
         {
             return;
         }
