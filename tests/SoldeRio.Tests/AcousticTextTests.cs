@@ -5,6 +5,9 @@ namespace SoldeRio.Tests;
 public class AcousticTextTests
 {
     [Fact]
+    public void SelfTestRunAtStartPasses() => Assert.Equal("OK", AcousticTextModem.RunSelfTest());
+
+    [Fact]
     public void MessageSurvivesALawUnevenChunksAndTimingSkew()
     {
         // The sender is at the 63-byte limit, in two-byte characters.

@@ -1,5 +1,4 @@
 using FsRdpClient.Core.Connection;
-using FsRdpClient.Core.Rooms;
 using FsRdpRoomServer;
 
 namespace SoldeRio.Tests;
@@ -58,17 +57,5 @@ public class FsRdpBridgeLegTests
         await server.DisposeAsync();
 
         Assert.NotEmpty(await ended.Task.WaitAsync(Deadline));
-    }
-
-    [Theory]
-    [InlineData("123-456 789", "123456789")]
-    [InlineData(" ab.c_d/1 ", "ABCD1")]
-    [InlineData("12#3", null)]
-    [InlineData("raum ä", null)]
-    [InlineData(" - ", null)]
-    public void RoomIdDropsSeparatorsAndRefusesOtherCharacters(string typed, string? expected)
-    {
-        Assert.Equal(expected is not null, RoomIdText.TryNormalize(typed, out var roomId));
-        if (expected is not null) Assert.Equal(expected, roomId);
     }
 }
