@@ -62,10 +62,6 @@ public class AudioEncoder
 
     public List<AudioFormat> SupportedFormats { get; } = [new(AudioCodecsEnum.PCMU), new(AudioCodecsEnum.PCMA)];
 
-    public byte[] EncodeAudio(short[] pcm, AudioFormat format) => format.Codec == AudioCodecsEnum.PCMA
-        ? [.. pcm.Select(ALawEncoder.LinearToALawSample)]
-        : [.. pcm.Select(MuLawEncoder.LinearToMuLawSample)];
-
     public short[] DecodeAudio(byte[] encodedSample, AudioFormat format) => format.Codec == AudioCodecsEnum.PCMA
         ? [.. encodedSample.Select(ALawDecoder.ALawToLinearSample)]
         : [.. encodedSample.Select(MuLawDecoder.MuLawToLinearSample)];
