@@ -44,13 +44,13 @@ public partial class MainWindow : Window
 
     private void SetCallStatus(string text) => CallStatusText.Text = text;
 
-    private async void RegisterButton_Click(object sender, RoutedEventArgs e) => await RegisterAsync();
+    private void RegisterButton_Click(object sender, RoutedEventArgs e) => Register();
 
     /// <summary>
     /// Builds the account from the profile and the fields, creates the SIP transport and the phone's
     /// user agent, and starts the registration; its outcome arrives through the agent's events.
     /// </summary>
-    private async Task RegisterAsync()
+    private void Register()
     {
         if (_registered || _registrationInProgress)
         {
@@ -79,7 +79,8 @@ public partial class MainWindow : Window
         _registrationInProgress = true;
         SetRegistrationState(false, $"Anmeldung {SipRouterProfiles.ToPhrase(account.Profile)} …", WpfObjectFactory.FrozenColor(225, 172, 23));
         AppendDiagnostic($"Anmeldung als {username} bei {server} ({SipRouterProfiles.DisplayName(account.Profile)}).");
-        await WarnIfServerOutsideLanAsync(account);
+        // Only a hint for the diagnostics, so the registration does not wait for the lookup.
+        _ = WarnIfServerOutsideLanAsync(account);
 
         try
         {

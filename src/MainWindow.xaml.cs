@@ -229,7 +229,7 @@ public partial class MainWindow : Window
         // A complete stored login registers by itself.
         if (loginStored)
         {
-            _ = RegisterAsync();
+            Register();
         }
     }
 
