@@ -716,8 +716,6 @@ namespace SoldeRio
 
             AppendDiagnostic("Anrufer ins Telefonbuch übernommen.");
             LoadContacts();
-            // Dropping the cache lets the next list show the new name.
-            _recentCalls = null; // Alte Liste zeigt eine unbenannte Gegenstelle noch als Nummer.
             if (_currentCallNumber is not null)
             {
                 UpdateActiveCallContactDisplay();

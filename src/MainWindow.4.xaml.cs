@@ -386,6 +386,8 @@ public partial class MainWindow : Window
             AppendDiagnostic($"Telefonbuch konnte nicht geladen werden: {ex.Message}");
         }
 
+        // The recent calls show phone book names, so their cache is rebuilt with the new ones.
+        _recentCalls = null;
         RefreshPhonebookContacts();
         RefreshConferenceContacts();
         if (DestinationContactNameText is not null)

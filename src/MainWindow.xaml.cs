@@ -99,7 +99,7 @@ public partial class MainWindow : Window
     private short[]? _holdMusicSamples;
     private const int RecentCallsShownUnfiltered = 15;
     private const int RegistrationExpirySeconds = 300;
-    private List<RecentCallItem> _recentCalls = new();
+    private List<RecentCallItem>? _recentCalls;
     private bool _suppressRecentCallsFilter;
     private const int RingbackSampleRate = 8000;
     private static readonly byte[] RingbackSamples = CreateRingbackCycle();
