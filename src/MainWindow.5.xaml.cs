@@ -356,9 +356,7 @@ public partial class MainWindow : Window
             // byte.
             for (var index = 0; index + 1 < args.BytesRecorded; index += 2)
             {
-                // Math.Abs throws OverflowException for short.MinValue (-32768). In this lambda
-                // that exception is not caught by the surrounding try.
-                var sample = Math.Abs(BitConverter.ToInt16(args.Buffer, index));
+                var sample = Math.Abs((int)BitConverter.ToInt16(args.Buffer, index));
                 peak = Math.Max(peak, sample);
             }
 
