@@ -110,7 +110,8 @@ public partial class MainWindow
     private ConferenceRowState ResolveConferenceState(string contactKey, bool connected, bool dialing)
     {
         if (dialing) return ConferenceRowState.Dialing;
-        if (!connected) return ConferenceRowState.Idle;
+        // The private call's party is connected, though it is neither the primary call nor a leg.
+        if (!connected && contactKey != _privateCall?.Contact.Key) return ConferenceRowState.Idle;
         // While a private call exists, the party in private focus talks privately and every other
         // connected party is held.
         if (_privateCall is not null)
