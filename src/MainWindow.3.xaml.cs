@@ -142,6 +142,7 @@ public partial class MainWindow : Window
 
         if (HasConnectedCalls || HasPendingCalls)
         {
+            if (RefuseConnectedNumber(destination, number)) return;
             await AddConferenceLegAsync(FindContact(destination) ?? new ContactEntry(number, destination, destination));
             return;
         }

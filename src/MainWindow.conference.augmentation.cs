@@ -217,13 +217,7 @@ public partial class MainWindow
         }
 
         var contact = FindContact(destination) ?? new ContactEntry(number, destination, destination);
-        // A number that already has a leg, or that is the current active call, is rejected with a
-        // status message.
-        if (_conferenceLegs.ContainsKey(number) || _callActive && NormalizeDialNumber(_currentCallNumber ?? string.Empty) == number)
-        {
-            SetCallStatus($"{destination} ist bereits verbunden.");
-            return;
-        }
+        if (RefuseConnectedNumber(destination, number)) return;
 
         // With no connected or pending call, the number is dialled as an ordinary call by
         // simulating a click on the call button.
@@ -240,6 +234,17 @@ public partial class MainWindow
 
         // The field is cleared on both paths, including when the conference call later fails.
         AdHocConferenceNumberTextBox.Clear();
+    }
+
+    /// <summary>
+    /// A number that already has a leg, or that is the current active call, is rejected with a
+    /// status message.
+    /// </summary>
+    private bool RefuseConnectedNumber(string destination, string number)
+    {
+        if (!_conferenceLegs.ContainsKey(number) && !(_callActive && NormalizeDialNumber(_currentCallNumber ?? string.Empty) == number)) return false;
+        SetCallStatus($"{destination} ist bereits verbunden.");
+        return true;
     }
 
     private async void ConferenceContactButton_Click(object sender, RoutedEventArgs e)
