@@ -169,18 +169,19 @@ public partial class MainWindow : Window
         RefreshConferenceContacts();
         SetCallStatus($"Rufe {display} an …");
 
-        var mediaSession = CreateMixedMediaSession(display);
-        _mediaSession = mediaSession;
+        SIPSorcery.Media.VoIPMediaSession? mediaSession = null;
         // Ringing arrives on a SIP thread; Invoke keeps the local tone's start ahead of the stop
         // below.
         void Ringing(ISIPClientUserAgent _, SIPResponse? __) => Dispatcher.Invoke(() =>
         {
-            if (_primaryCallHistoryId == historyId) StartLocalRingback(mediaSession);
+            if (_primaryCallHistoryId == historyId && mediaSession is not null) StartLocalRingback(mediaSession);
         });
         phone.ClientCallRinging += Ringing;
         var connected = false;
         try
         {
+            mediaSession = CreateMixedMediaSession(display);
+            _mediaSession = mediaSession;
             var uri = $"sip:{number}@{_effectiveSipServer}";
             AppendDiagnostic($"Ausgehender Anruf: {display}, {uri}");
             connected = await CallWithAcousticTextCapabilityAsync(phone, uri, mediaSession, display);
@@ -192,11 +193,12 @@ public partial class MainWindow : Window
         finally
         {
             phone.ClientCallRinging -= Ringing;
-            StopLocalRingback(mediaSession);
+            if (mediaSession is not null) StopLocalRingback(mediaSession);
         }
 
-        // A call that was cancelled meanwhile has already been logged and reset by the cancel;
-        // the history id then no longer belongs to the primary call.
+        // A cancel has already logged the call and cleared its history id, so the history id no
+        // longer belongs to the primary call. The pending state is still reset below, unless a
+        // newer call has set its own history id.
         var current = _primaryCallHistoryId == historyId;
         if (connected && current)
         {
@@ -221,10 +223,14 @@ public partial class MainWindow : Window
             {
                 CallHistory.Complete(historyId, CallHistoryResult.Failed);
                 _primaryCallHistoryId = null;
+                SetCallStatus($"{display} wurde nicht erreicht.");
+            }
+
+            if (_primaryCallHistoryId is null)
+            {
                 _callPending = false;
                 _pendingCallNumber = null;
                 SetHangupPendingVisual(false);
-                SetCallStatus($"{display} wurde nicht erreicht.");
             }
 
             ReleaseMixedMediaSession(mediaSession, "Anruf nicht verbunden");
