@@ -539,7 +539,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
                     encoded[index] = LinearToALaw(sample[index]);
                 OnAudioSourceRawSample?.Invoke(samplingRate, durationMilliseconds, sample);
                 if (OnAudioSourceEncodedSample is not null)
-                    OnAudioSourceEncodedSample(durationMilliseconds, encoded);
+                    OnAudioSourceEncodedSample((uint)encoded.Length, encoded);
                 else
                     OnAudioSourceEncodedFrameReady?.Invoke(new(0, format, durationMilliseconds, encoded));
             }
