@@ -257,10 +257,17 @@ public partial class MainWindow : Window
 
     private async void TestSpeaker_Click(object sender, RoutedEventArgs e)
     {
-        await PlayLocalTestToneAsync(
-            GetSelectedDeviceIndex(SpeakerComboBox),
-            TestSpeakerButton,
-            750d);
+        try
+        {
+            await PlayLocalTestToneAsync(
+                GetSelectedDeviceIndex(SpeakerComboBox),
+                TestSpeakerButton,
+                750d);
+        }
+        catch (Exception ex)
+        {
+            AppendDiagnostic($"Lautsprechertest fehlgeschlagen: {ex.Message}");
+        }
     }
 
     private async void TestRingtone_Click(object sender, RoutedEventArgs e)
@@ -314,6 +321,10 @@ public partial class MainWindow : Window
             // 4-second cycle plays for 6 seconds and a 2-second cycle for 4 seconds.
             var seconds = cycle.Length / (double)Ringtones.Format.AverageBytesPerSecond;
             await Task.Delay(TimeSpan.FromSeconds(Math.Min(seconds * 2, 6)));
+        }
+        catch (Exception ex)
+        {
+            AppendDiagnostic($"Klingeltontest fehlgeschlagen: {ex.Message}");
         }
         finally
         {
