@@ -129,12 +129,12 @@ public partial class IncomingCallWindow : System.Windows.Window
                 Culture = recognizerInfo.Culture
             };
             var recognizer = new SpeechRecognitionEngine(recognizerInfo.Id);
+            // Stored at once so a failure from here on, such as a missing default microphone, is
+            // still stopped and disposed by the catch.
+            _speechRecognizer = recognizer;
             recognizer.LoadGrammar(new Grammar(builder));
             recognizer.SpeechRecognized += SpeechRecognizer_SpeechRecognized;
             recognizer.SetInputToDefaultAudioDevice();
-            // Stored before RecognizeAsync so a failure from here on is still stopped and disposed
-            // by the catch.
-            _speechRecognizer = recognizer;
             recognizer.RecognizeAsync(RecognizeMode.Multiple);
             VoiceControlDiagnostic?.Invoke($"Sprachsteuerung für neuen Anruf gestartet ({recognizerInfo.Culture.Name}, Windows-Standardmikrofon).");
         }
