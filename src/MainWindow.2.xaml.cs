@@ -511,9 +511,10 @@ namespace SoldeRio
                 return;
             }
 
+            NAudio.Wave.WaveOut? output = null;
             try
             {
-                var output = new NAudio.Wave.WaveOut
+                output = new NAudio.Wave.WaveOut
                 {
                     DeviceNumber = GetSelectedDeviceIndex(SpeakerComboBox)
                 };
@@ -526,6 +527,7 @@ namespace SoldeRio
             }
             catch (Exception ex)
             {
+                output?.Dispose();
                 AppendDiagnostic("Freiton nicht abspielbar: " + ex.Message);
             }
         }
