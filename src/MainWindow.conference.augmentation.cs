@@ -331,10 +331,11 @@ public partial class MainWindow
         AppendDiagnostic($"Zusätzlicher Konferenzanruf wird gestartet: {contact.Display}, {destination}");
         var historyId = CallHistory.Begin(CallHistoryDirection.Outgoing, contact.Number, contact.Name);
         VoIPMediaSession? mediaSession = null;
+        SIPUserAgent? userAgent = null;
         try
         {
             mediaSession = CreateMixedMediaSession(contact.Display);
-            var userAgent = new SIPUserAgent(_sipTransport, null);
+            userAgent = new SIPUserAgent(_sipTransport, null);
             var contactKey = contact.Key;
             // contactKey is captured so that the hangup handler removes exactly this leg. The
             // handler runs on the UI thread because it changes UI-bound collections.
@@ -365,6 +366,7 @@ public partial class MainWindow
                 CallHistory.Complete(historyId, CallHistoryResult.Failed);
                 AppendDiagnostic($"Zusätzlicher Konferenzanruf nicht verbunden: {contact.Display}");
                 ReleaseMixedMediaSession(mediaSession, "Konferenzanruf nicht verbunden");
+                userAgent.Dispose();
             }
         }
         catch (Exception ex)
@@ -373,6 +375,7 @@ public partial class MainWindow
             AppendDiagnostic($"Konferenzanruf an {contact.Display} fehlgeschlagen: {ex.Message}");
             SetCallStatus($"Konferenzanruf fehlgeschlagen: {ex.Message}");
             if (mediaSession is not null) ReleaseMixedMediaSession(mediaSession, "Konferenzanruf fehlgeschlagen");
+            userAgent?.Dispose();
         }
         finally
         {
