@@ -768,6 +768,9 @@ public partial class MainWindow : Window
             }
             else if (_incomingCall is not null)
             {
+                _incomingCall.Reject(
+                    SIPResponseStatusCodesEnum.BusyHere,
+                    "Anwendung wird beendet");
                 CallHistory.Complete(
                     _primaryCallHistoryId,
                     CallHistoryResult.Rejected);
