@@ -522,6 +522,7 @@ public partial class MainWindow : Window
             CallHistory.Complete(rejectedHistoryId, CallHistoryResult.Rejected);
             AppendDiagnostic($"Weiterer eingehender Anruf von {caller} abgelehnt: Es wartet bereits ein Anruf oder ein Privatgespräch läuft.");
             busyServerAgent.Reject(SIPResponseStatusCodesEnum.BusyHere, "Besetzt");
+            busyAgent.Dispose();
             return;
         }
 
@@ -546,6 +547,7 @@ public partial class MainWindow : Window
                     CallHistory.Complete(waitingCall.HistoryId, CallHistoryResult.Missed);
                     AppendDiagnostic($"Wartender Anruf von {contact.Display} wurde vom Anrufer beendet.");
                     _waitingIncomingCall = null;
+                    waitingAgent.Dispose();
                     StopIncomingAlert();
                     SetCallStatus("Der wartende Anrufer hat aufgelegt; die Konferenz läuft weiter.");
                 }
@@ -691,6 +693,7 @@ public partial class MainWindow : Window
         if (waitingCall is null) return;
         AppendDiagnostic($"Anklopfender Anruf von {waitingCall.Contact.Display} mit 486 Busy Here abgelehnt.");
         waitingCall.ServerAgent.Reject(SIPResponseStatusCodesEnum.BusyHere, "Abgelehnt");
+        waitingCall.UserAgent.Dispose();
         CallHistory.Complete(waitingCall.HistoryId, CallHistoryResult.Rejected);
         SetCallStatus("Anklopfender Anruf abgelehnt; die Konferenz läuft weiter.");
     }
