@@ -96,6 +96,8 @@ public partial class MainWindow : Window
                 CallHistory.Complete(leg.HistoryId, CallHistoryResult.Completed);
                 ReleaseMixedMediaSession(leg.MediaSession, "Gesamte Konferenz beendet");
             }
+
+            RejectWaitingIncomingCall();
         }
         finally
         {
