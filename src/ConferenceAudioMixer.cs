@@ -14,6 +14,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
     private const int SamplesPerFrame = SampleRate * FrameMilliseconds / 1000;
 
     private readonly object _sync = new();
+    private readonly object _mixGate = new();
     private readonly Dictionary<VoIPMediaSession, MixerChannel> _channels = [];
     private readonly Queue<OutgoingTextTransmission> _textTransmissionQueue = [];
     private readonly HashSet<Guid> _receivedMessageIds = [];
@@ -174,8 +175,13 @@ internal sealed class ConferenceAudioMixer : IDisposable
 
     private void MixFrameSafe()
     {
-        try { MixFrame(); }
-        catch (Exception ex) { AppLog.WriteException("AUDIO-MIXER", ex); }
+        // A tick that fires while the previous mix still runs waits for it, so two ticks never use
+        // the decoders and queues at once.
+        lock (_mixGate)
+        {
+            try { MixFrame(); }
+            catch (Exception ex) { AppLog.WriteException("AUDIO-MIXER", ex); }
+        }
     }
 
     private void MixFrame()
