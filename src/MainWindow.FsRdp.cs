@@ -524,9 +524,10 @@ public partial class MainWindow : Window
         if (now - _lastHangupToneUtc < HangupToneDebounce) return;
         _lastHangupToneUtc = now;
         int deviceIndex = GetSelectedDeviceIndex(SpeakerComboBox);
+        WaveOut? output = null;
         try
         {
-            var output = new WaveOut { DeviceNumber = deviceIndex };
+            output = new WaveOut { DeviceNumber = deviceIndex };
             var tone = new RawSourceWaveStream(HangupToneSamples, 0, HangupToneSamples.Length,
                 WaveFormat.CreateIeeeFloatWaveFormat(HangupToneSampleRate, 1));
             // The output device and the stream dispose themselves when playback stops. Nothing
@@ -541,6 +542,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            output?.Dispose();
             AppendDiagnostic("Auflegeton nicht abspielbar: " + ex.Message);
         }
     }
