@@ -75,8 +75,7 @@ namespace SoldeRio;
 public partial class MainWindow : Window
 {
     private const string DefaultFsRdpServer = "tcp.example";
-    private static readonly System.Windows.Media.SolidColorBrush InvalidFieldBrush
-        = WpfObjectFactory.FrozenColor(218, 59, 54);
+    private static readonly SolidColorBrush InvalidFieldBrush;
 
     // Ziel der Gesprächsbrücke (null, solange keine Brücke besteht).
     private FsRdpBridgeTarget? _fsRdpTarget;
@@ -86,35 +85,33 @@ public partial class MainWindow : Window
     private System.Windows.Media.Brush? _fsRdpDefaultFieldBrush;
     private bool _fsRdpSessionStarting;
     private bool _fsRdpInvitationOpen;
-    private static readonly TimeSpan SoldeRioProbeTimeout = TimeSpan.FromSeconds(8);
+    private static readonly TimeSpan SoldeRioProbeTimeout;
     private const int HangupToneSampleRate = 44100;
-    private static readonly TimeSpan HangupToneDebounce = TimeSpan.FromMilliseconds(250);
-    private static readonly byte[] HangupToneSamples = CreateHangupTone();
-    private static readonly SolidColorBrush CallButtonBrush = WpfObjectFactory.FrozenColor(0, 232, 121);
-    private static readonly SolidColorBrush MergeButtonBrush = WpfObjectFactory.FrozenColor(0, 120, 212);
+    private static readonly TimeSpan HangupToneDebounce;
+    private static readonly byte[] HangupToneSamples;
+    private static readonly SolidColorBrush CallButtonBrush;
+    private static readonly SolidColorBrush MergeButtonBrush;
     private SIPSorcery.Media.VoIPMediaSession? _privateFocus;
     private string? _holdMusicPath;
 
-    private static readonly string BundledHoldMusicPath = Path.Combine(AppContext.BaseDirectory, "hold.mp3");
+    private static readonly string BundledHoldMusicPath;
     private short[]? _holdMusicSamples;
     private const int RecentCallsShownUnfiltered = 15;
     private const int RegistrationExpirySeconds = 300;
     private List<RecentCallItem>? _recentCalls;
     private bool _suppressRecentCallsFilter;
     private const int RingbackSampleRate = 8000;
-    private static readonly byte[] RingbackSamples = CreateRingbackCycle();
+    private static readonly byte[] RingbackSamples;
     private WaveOut? _ringbackOutput;
     private string? _unknownCallerNumber;
     private const string UpdatePlatform = "windows-x64";
     private const string UpdateSetupFileName = "SoldeRio-Setup.exe";
     private const long MaxUpdateDownloadBytes = 200L * 1024L * 1024L;
-    private static readonly string UpdateBaseUrl = string.Concat(
-        "https://updates.",
-        "example/solderio/latest/");
-    private static readonly Uri UpdateManifestUri = new(UpdateBaseUrl + "latest.json");
-    private static readonly Uri UpdateSetupUri = new(UpdateBaseUrl + UpdateSetupFileName);
-    private static readonly TimeSpan FirstUpdateCheckDelay = TimeSpan.FromSeconds(5);
-    private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(1);
+    private static readonly string UpdateBaseUrl;
+    private static readonly Uri UpdateManifestUri;
+    private static readonly Uri UpdateSetupUri;
+    private static readonly TimeSpan FirstUpdateCheckDelay;
+    private static readonly TimeSpan UpdateCheckInterval;
     private System.Windows.Threading.DispatcherTimer? _updateTimer;
     private UpdateInfo? _pendingUpdate;
     private string? _downloadedUpdateInstaller;
@@ -126,8 +123,7 @@ public partial class MainWindow : Window
     private const string AcousticTextCapabilityValue = "1";
     private const string SoldeRioAgentPrefix = "SoldeRio/";
     private const string ProtectedPasswordPrefix = "dpapi:";
-    private static readonly byte[] PasswordEntropy =
-        global::System.Text.Encoding.UTF8.GetBytes("SoldeRio registration password v1");
+    private static readonly byte[] PasswordEntropy;
     private SIPTransport? _sipTransport;
     private SIPRegistrationUserAgent? _registrationAgent;
     private SIPUserAgent? _phone;
