@@ -2,12 +2,11 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows;
-using System.Windows.Markup;
 using System.Windows.Media;
 
 namespace SoldeRio;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Tone sample buffers are generated once here and shared by all windows.

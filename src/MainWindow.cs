@@ -30,9 +30,7 @@ using Controls = System.Windows.Controls;
 namespace SoldeRio;
 public partial class MainWindow : System.Windows.Window
 {
-    private sealed partial record ConferenceLeg(ContactEntry Contact, SIPUserAgent UserAgent, VoIPMediaSession MediaSession, Guid HistoryId)
-    {
-    }
+    private sealed record ConferenceLeg(ContactEntry Contact, SIPUserAgent UserAgent, VoIPMediaSession MediaSession, Guid HistoryId);
     /// <summary>
     /// Keeps an outgoing conference leg's user agent, media session and history entry together, so
     /// a leg that is dropped before joining can be torn down and logged as one unit.
