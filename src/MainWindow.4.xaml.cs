@@ -20,7 +20,6 @@ using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
-using WinForms = System.Windows.Forms;
 
 namespace SoldeRio;
 

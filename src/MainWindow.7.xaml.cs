@@ -6,15 +6,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Text.Json;
-using Brushes = System.Windows.Media.Brushes;
-using Application = System.Windows.Application;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Forms = System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
-using SoldeRio;
 using IOPath = System.IO.Path;
-using NAudioWf = NAudio.Wave.WaveFormat;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace SoldeRio;
 

@@ -14,7 +14,6 @@ using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Threading;
 using FsRdpClient.Core;
-using IOPath = System.IO.Path;
 using NAudio.Wave;
 using PhoneNumbers;
 using SIPSorcery.Net;
@@ -23,9 +22,6 @@ using SIPSorcery.SIP.App;
 using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
 using System.Runtime.Versioning;
-using Forms = System.Windows.Forms;
-using Windows = System.Windows;
-using Controls = System.Windows.Controls;
 
 namespace SoldeRio;
 public partial class MainWindow : System.Windows.Window
