@@ -148,7 +148,7 @@ internal static class AcousticTextModem
 
         // The capacity is exact: 1280 silence samples (2 × 640) plus 64 samples for each of the 16
         // preamble, 8 sync and frame bytes.
-        var samples = new System.Collections.Generic.List<short>(1280 + (24 + frame.Length) * 64);
+        var samples = new List<short>(1280 + (24 + frame.Length) * 64);
         AppendSilence(samples, 80);
         // 0x55 alternates 0 and 1 bits, which the decoder counts as carrier before the sync word
         // arrives.
@@ -207,13 +207,13 @@ internal static class AcousticTextModem
         return ~crc;
     }
 
-    private static void AppendByte(System.Collections.Generic.List<short> samples, byte value, int amplitude)
+    private static void AppendByte(List<short> samples, byte value, int amplitude)
     {
         // Bits go out most significant first; ConsumeFrameBit shifts left in the same order.
         for (var bit = 7; bit >= 0; bit--) AppendBit(samples, (value >> bit & 1) != 0, amplitude);
     }
 
-    private static void AppendBit(System.Collections.Generic.List<short> samples, bool one, int amplitude)
+    private static void AppendBit(List<short> samples, bool one, int amplitude)
     {
         var frequency = one ? OneFrequency : ZeroFrequency;
         for (var i = 0; i < SamplesPerBit; i++)
@@ -226,7 +226,7 @@ internal static class AcousticTextModem
         }
     }
 
-    private static void AppendSilence(System.Collections.Generic.List<short> samples, int milliseconds)
+    private static void AppendSilence(List<short> samples, int milliseconds)
     {
         var count = SampleRate * milliseconds / 1000;
         for (var i = 0; i < count; i++) samples.Add(0);

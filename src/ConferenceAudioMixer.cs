@@ -391,12 +391,12 @@ internal sealed class ConferenceAudioMixer : IDisposable
             _plainSdp = plainSdp;
         }
 
-        public override SIPSorcery.Net.SDP? CreateOffer(System.Net.IPAddress? connectionAddress)
+        public override SIPSorcery.Net.SDP? CreateOffer(IPAddress? connectionAddress)
         {
             return Finish(base.CreateOffer(connectionAddress));
         }
 
-        public override SIPSorcery.Net.SDP? CreateAnswer(System.Net.IPAddress? connectionAddress)
+        public override SIPSorcery.Net.SDP? CreateAnswer(IPAddress? connectionAddress)
         {
             return Finish(base.CreateAnswer(connectionAddress));
         }
@@ -603,7 +603,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
 
         public void SetAudioSinkFormat(AudioFormat audioFormat) => _selectedFormat = audioFormat;
 
-        public void GotAudioRtp(System.Net.IPEndPoint remoteEndPoint, uint ssrc, uint seqnum, uint timestamp, int payloadID, bool marker, byte[] payload)
+        public void GotAudioRtp(IPEndPoint remoteEndPoint, uint ssrc, uint seqnum, uint timestamp, int payloadID, bool marker, byte[] payload)
         {
             DecodeAndQueue(payload, _selectedFormat);
         }

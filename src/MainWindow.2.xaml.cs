@@ -27,7 +27,7 @@ namespace SoldeRio
             string? saved = null;
             try
             {
-                using RegistryKey? key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryPath);
+                using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RegistryPath);
                 saved = key?.GetValue(@"HoldMusicPath") as string;
             }
             catch (Exception ex)
@@ -52,7 +52,7 @@ namespace SoldeRio
         /// <summary>Dekodiert die gewählte Datei außerhalb des UI-Threads; misslingt das,
         /// bleiben Wartende in Stille. Wurde _holdMusicPath inzwischen geändert, wird das
         /// Ergebnis verworfen.</summary>
-        private async System.Threading.Tasks.Task PrepareHoldMusicAsync()
+        private async Task PrepareHoldMusicAsync()
         {
             // Captured before the await; comparing it with the field afterwards detects a newer
             // choice made while decoding ran.
@@ -72,7 +72,7 @@ namespace SoldeRio
             {
                 // Decoding runs on the thread pool; the continuation returns to the UI thread, so
                 // the controls below can be touched.
-                short[] samples = await System.Threading.Tasks.Task.Run(() => HoldMusic.Load(path));
+                short[] samples = await Task.Run(() => HoldMusic.Load(path));
                 // A newer choice already owns the display and the mixer, so this stale result must
                 // not overwrite them.
                 if (path != _holdMusicPath)
@@ -122,11 +122,11 @@ namespace SoldeRio
 
         private void ChooseHoldMusic_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Title = "Wartemusik auswählen",
                 Filter = "Musik (*.mp3;*.wav)|*.mp3;*.wav",
-                InitialDirectory = Path.GetDirectoryName(_holdMusicPath ?? BundledHoldMusicPath ?? "")
+                InitialDirectory = Path.GetDirectoryName(_holdMusicPath ?? BundledHoldMusicPath)
             };
             if (dialog.ShowDialog(this) == true)
             {
@@ -143,7 +143,7 @@ namespace SoldeRio
         {
             try
             {
-                using RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath)!;
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryPath)!;
                 // Clearing stores an empty string rather than deleting the value, so the bundled
                 // default is not restored on the next start.
                 key.SetValue("HoldMusicPath", path ?? string.Empty, RegistryValueKind.String);
@@ -189,7 +189,7 @@ namespace SoldeRio
 
         /// <summary>Eine Zeile je Nummer aus dem Anrufverlauf; das Ergebnis wird bis zur
         /// nächsten Änderung des Verlaufs zwischengespeichert.</summary>
-        private System.Collections.Generic.List<RecentCallItem> GetRecentCalls()
+        private List<RecentCallItem> GetRecentCalls()
         {
             if (_recentCalls is not null)
             {
@@ -199,7 +199,7 @@ namespace SoldeRio
             // Deduplication uses the comparable form, so differently written versions of one
             // number give one row, the first found in history order.
             HashSet<string> seen = new(StringComparer.Ordinal);
-            var list = new System.Collections.Generic.List<RecentCallItem>();
+            var list = new List<RecentCallItem>();
             foreach (CallHistoryEntry entry in CallHistory.Load())
             {
                 string number = ComparableNumber(entry.Number);
@@ -222,13 +222,13 @@ namespace SoldeRio
             return list;
         }
 
-        private System.Collections.Generic.List<RecentCallItem> GetSearchableCalls()
+        private List<RecentCallItem> GetSearchableCalls()
         {
-            System.Collections.Generic.List<RecentCallItem> calls = GetRecentCalls();
+            List<RecentCallItem> calls = GetRecentCalls();
             // Numbers already in the history are seeded here, so a contact only adds a row when no
             // recent call exists for it.
             HashSet<string> seen = new(calls.Select(item => ComparableNumber(item.Number)), StringComparer.Ordinal);
-            var result = new System.Collections.Generic.List<RecentCallItem>();
+            var result = new List<RecentCallItem>();
             foreach (ContactEntry contact in _contacts.OrderBy(contact => contact.Name, StringComparer.CurrentCultureIgnoreCase))
             {
                 string number = ComparableNumber(contact.Number);
@@ -282,7 +282,7 @@ namespace SoldeRio
             // whatever the spacing.
             bool dialFilter = filter.All(IsAllowedDialCharacter);
             // An empty field shows only recent calls; typing also searches the phone book.
-            System.Collections.Generic.List<RecentCallItem> source = filter.Length == 0 ? GetRecentCalls() : GetSearchableCalls();
+            List<RecentCallItem> source = filter.Length == 0 ? GetRecentCalls() : GetSearchableCalls();
             var filtered = (filter.Length == 0
                     ? source.Take(RecentCallsShownUnfiltered).ToList()
                     : source.Where(item =>
@@ -505,21 +505,21 @@ namespace SoldeRio
         {
             // The default profile gets no local tone; with no account FritzBox is assumed. Each
             // session is counted once and only one output plays, however many sessions ring.
-            if ((_activeAccount?.Profile ?? SipRouterProfile.FritzBox) == default(SipRouterProfile) ||
+            if ((_activeAccount?.Profile ?? SipRouterProfile.FritzBox) == SipRouterProfile.FritzBox ||
                 !_ringingSessions.Add(session) || _ringbackOutput is not null)
             {
                 return;
             }
 
-            NAudio.Wave.WaveOut? output = null;
+            WaveOut? output = null;
             try
             {
-                output = new NAudio.Wave.WaveOut
+                output = new WaveOut
                 {
                     DeviceNumber = GetSelectedDeviceIndex(SpeakerComboBox)
                 };
                 output.Init(new LoopingWaveProvider(RingbackSamples,
-                    NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(RingbackSampleRate, 1)));
+                    WaveFormat.CreateIeeeFloatWaveFormat(RingbackSampleRate, 1)));
                 output.Play();
                 // Stored only after Play succeeded, so a failed start leaves no output to stop.
                 _ringbackOutput = output;
@@ -541,7 +541,7 @@ namespace SoldeRio
                 return;
             }
 
-            NAudio.Wave.WaveOut output = _ringbackOutput;
+            WaveOut output = _ringbackOutput;
             // Cleared before Stop, so a throwing Stop cannot leave a disposed output in the field.
             _ringbackOutput = null;
             try
@@ -704,7 +704,7 @@ namespace SoldeRio
 
             try
             {
-                using RegistryKey root = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ContactsRegistryPath)!;
+                using RegistryKey root = Registry.CurrentUser.CreateSubKey(ContactsRegistryPath)!;
                 using RegistryKey key = root.CreateSubKey(NormalizeDialNumber(number))!;
                 key.SetValue("Name", name, RegistryValueKind.String);
                 key.SetValue("Number", number, RegistryValueKind.String);
@@ -746,7 +746,7 @@ namespace SoldeRio
                                     _incomingCall is not null || _waitingIncomingCall is not null ||
                                     _privateCall is not null || FsRdpBridgeActive;
 
-        private async System.Threading.Tasks.Task CheckForUpdateAsync()
+        private async Task CheckForUpdateAsync()
         {
             // One update at a time: nothing is queried while one is loading, offered or already
             // downloaded.
@@ -785,7 +785,7 @@ namespace SoldeRio
             await CheckForUpdateManuallyAsync();
         }
 
-        private async System.Threading.Tasks.Task CheckForUpdateManuallyAsync()
+        private async Task CheckForUpdateManuallyAsync()
         {
             if (_updateBusy)
             {
@@ -834,7 +834,7 @@ namespace SoldeRio
 
         private void ShowUpdateCheckResult(string text, MessageBoxImage image = MessageBoxImage.Information)
         {
-            System.Windows.MessageBox.Show(this, text, "SoldeRio-Update",
+            MessageBox.Show(this, text, "SoldeRio-Update",
                 MessageBoxButton.OK, image);
         }
 

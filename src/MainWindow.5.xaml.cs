@@ -150,7 +150,7 @@ public partial class MainWindow : Window
     {
         if (!string.IsNullOrWhiteSpace(DiagnosticsTextBox.Text))
         {
-            System.Windows.Clipboard.SetText(DiagnosticsTextBox.Text);
+            Clipboard.SetText(DiagnosticsTextBox.Text);
         }
     }
 
@@ -667,7 +667,7 @@ public partial class MainWindow : Window
         graphics.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
         graphics.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
 
-        var executablePath = System.Environment.ProcessPath;
+        var executablePath = Environment.ProcessPath;
         using var icon = string.IsNullOrWhiteSpace(executablePath)
             ? null
             : DrawingIcon.ExtractAssociatedIcon(executablePath);
@@ -690,7 +690,7 @@ public partial class MainWindow : Window
         var iconHandle = bitmap.GetHicon();
         try
         {
-            using var temporaryIcon = System.Drawing.Icon.FromHandle(iconHandle);
+            using var temporaryIcon = DrawingIcon.FromHandle(iconHandle);
             return (DrawingIcon)temporaryIcon.Clone();
         }
         finally

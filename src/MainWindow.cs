@@ -24,7 +24,7 @@ using SIPSorceryMedia.Abstractions;
 using System.Runtime.Versioning;
 
 namespace SoldeRio;
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     private sealed record ConferenceLeg(ContactEntry Contact, SIPUserAgent UserAgent, VoIPMediaSession MediaSession, Guid HistoryId);
     /// <summary>

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     private bool _fsRdpJoinInProgress;
     private bool _fsRdpSettingsLoaded;
     private Storyboard? _fsRdpPulse;
-    private System.Windows.Media.Brush? _fsRdpDefaultFieldBrush;
+    private Brush? _fsRdpDefaultFieldBrush;
     private bool _fsRdpSessionStarting;
     private bool _fsRdpInvitationOpen;
     private static readonly TimeSpan SoldeRioProbeTimeout;
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
     private static readonly byte[] HangupToneSamples;
     private static readonly SolidColorBrush CallButtonBrush;
     private static readonly SolidColorBrush MergeButtonBrush;
-    private SIPSorcery.Media.VoIPMediaSession? _privateFocus;
+    private VoIPMediaSession? _privateFocus;
     private string? _holdMusicPath;
 
     private static readonly string BundledHoldMusicPath;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
     private SIPServerUserAgent? _activeIncomingCall;
     private bool _incomingCallSupportsAcousticText;
     private string? _incomingCallNumber;
-    private SIPSorcery.Media.VoIPMediaSession? _mediaSession;
+    private VoIPMediaSession? _mediaSession;
     private ConferenceAudioMixer? _conferenceAudioMixer;
     private WaitingIncomingCall? _waitingIncomingCall;
     private PrivateCall? _privateCall;
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryPath);
+            using var key = Registry.CurrentUser.OpenSubKey(RegistryPath);
             // If the key or a value is missing, the default server and an empty name are used. A
             // read error is only logged, and loading still finishes.
             FsRdpServerTextBox.Text = key?.GetValue("FsRdpServer") as string ?? DefaultFsRdpServer;
@@ -222,10 +222,10 @@ public partial class MainWindow : Window
 
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath);
+            using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
             // Every keystroke writes both values, trimmed, to the registry.
-            key.SetValue("FsRdpServer", FsRdpServerTextBox.Text.Trim(), Microsoft.Win32.RegistryValueKind.String);
-            key.SetValue("FsRdpName", FsRdpNameTextBox.Text.Trim(), Microsoft.Win32.RegistryValueKind.String);
+            key.SetValue("FsRdpServer", FsRdpServerTextBox.Text.Trim(), RegistryValueKind.String);
+            key.SetValue("FsRdpName", FsRdpNameTextBox.Text.Trim(), RegistryValueKind.String);
         }
         catch (Exception exception)
         {
@@ -273,10 +273,10 @@ public partial class MainWindow : Window
             // Focus goes to the first field that still needs input: the name if it is empty,
             // otherwise the room.
             var target = string.IsNullOrWhiteSpace(FsRdpJoinNameTextBox.Text)
-                ? (System.Windows.UIElement)FsRdpJoinNameTextBox
+                ? FsRdpJoinNameTextBox
                 : FsRdpRoomTextBox;
             target.Focus();
-            ((System.Windows.Controls.TextBox)target).SelectAll();
+            target.SelectAll();
         }
     }
 

@@ -214,7 +214,7 @@ namespace SoldeRio;
                     return true;
                 }
 
-                element = System.Windows.Media.VisualTreeHelper.GetParent(element);
+                element = VisualTreeHelper.GetParent(element);
             }
 
             return false;
@@ -411,7 +411,7 @@ namespace SoldeRio;
             // enabled state as a manual click.
             if (CallButton.IsEnabled)
             {
-                CallButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                CallButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             else
             {
@@ -473,7 +473,7 @@ namespace SoldeRio;
             return GetMonitorWorkArea(screen);
         }
 
-        private Rect GetMonitorWorkArea(System.Windows.Forms.Screen screen)
+        private Rect GetMonitorWorkArea(WinForms.Screen screen)
         {
             System.Drawing.Rectangle workingArea = screen.WorkingArea;
 
@@ -622,20 +622,20 @@ namespace SoldeRio;
             e.Handled = true;
             if (CallButton.IsEnabled)
             {
-                CallButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                CallButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
 
-        private void DestinationTextBox_Pasting(object sender, System.Windows.DataObjectPastingEventArgs e)
+        private void DestinationTextBox_Pasting(object sender, DataObjectPastingEventArgs e)
         {
-            if (sender is not System.Windows.Controls.TextBox textBox ||
-                !e.SourceDataObject.GetDataPresent(System.Windows.DataFormats.UnicodeText, true))
+            if (sender is not TextBox textBox ||
+                !e.SourceDataObject.GetDataPresent(DataFormats.UnicodeText, true))
             {
                 e.CancelCommand();
                 return;
             }
 
-            string text = e.SourceDataObject.GetData(System.Windows.DataFormats.UnicodeText, true) as string ?? string.Empty;
+            string text = e.SourceDataObject.GetData(DataFormats.UnicodeText, true) as string ?? string.Empty;
             string filteredText = new(text.Where(IsAllowedDialCharacter).ToArray());
             if (filteredText.Length == 0)
             {
@@ -721,7 +721,7 @@ namespace SoldeRio;
             SetCallStatus("Bitte eine gültige Rufnummer eingeben.");
         }
 
-        private static void FlashInvalidTextBox(System.Windows.Controls.Control textBox)
+        private static void FlashInvalidTextBox(Control textBox)
         {
             // A fresh brush is created on every call so the animation never touches a shared
             // brush. FillBehavior.Stop returns it to white afterwards.
@@ -754,7 +754,7 @@ namespace SoldeRio;
             // LayoutTransform turns the phone glyph by 135 degrees. RenderTransform is kept free
             // for the pending spin, which turns around the centre.
             HangupIcon.LayoutTransform = pending
-                ? System.Windows.Media.Transform.Identity
+                ? Transform.Identity
                 : new RotateTransform(135);
             HangupIcon.RenderTransformOrigin = new Point(0.5, 0.5);
 
@@ -780,7 +780,7 @@ namespace SoldeRio;
                     spin.BeginAnimation(RotateTransform.AngleProperty, null);
                 }
 
-                HangupIcon.RenderTransform = System.Windows.Media.Transform.Identity;
+                HangupIcon.RenderTransform = Transform.Identity;
             }
         }
 
