@@ -44,8 +44,8 @@ internal static class AcousticTextModem
     /// Over eight samples 1000 Hz completes exactly one cycle and 2000 Hz exactly two. Both tones
     /// therefore fit whole into one bit window.
     /// </summary>
-    private const double ZeroFrequency = 1000d;
-    private const double OneFrequency = 2000d;
+    internal const double ZeroFrequency = 1000d;
+    internal const double OneFrequency = 2000d;
 
     public static int GetTextByteCount(string text) => Encoding.UTF8.GetByteCount(text);
 
@@ -352,8 +352,8 @@ internal sealed class AcousticTextDecoder
 
     private ToneDecision DetectTone()
     {
-        var zeroEnergy = GetToneEnergy(1000d);
-        var oneEnergy = GetToneEnergy(2000d);
+        var zeroEnergy = GetToneEnergy(AcousticTextModem.ZeroFrequency);
+        var oneEnergy = GetToneEnergy(AcousticTextModem.OneFrequency);
         var strongest = Math.Max(zeroEnergy, oneEnergy);
         var weakest = Math.Min(zeroEnergy, oneEnergy);
         // Adding 1 keeps the dominance test meaningful when the weaker tone's energy is zero.

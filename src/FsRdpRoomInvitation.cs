@@ -29,7 +29,7 @@ internal sealed record FsRdpRoomInvitation(
 
         // The text channel carries at most 255 bytes. If the viewer address
         // makes it longer, the invitation stays complete by leaving it out.
-        return AcousticTextModem.GetTextByteCount(invitation) > 255
+        return AcousticTextModem.GetTextByteCount(invitation) > AcousticTextModem.MaximumTextBytes
             ? withoutViewer.ToString()
             : invitation;
     }

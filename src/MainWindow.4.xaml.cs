@@ -263,7 +263,7 @@ public partial class MainWindow : Window
             MicrophoneComboBox.SelectedValue = GetStoredDeviceIndex(key, "MicrophoneDevice");
             SpeakerComboBox.SelectedValue = GetStoredDeviceIndex(key, "SpeakerDevice");
             RingtoneSpeakerComboBox.SelectedValue = GetStoredDeviceIndex(key, "RingtoneSpeakerDevice");
-            var ringtonePattern = key.GetValue("RingtonePattern") as string ?? "Classic";
+            var ringtonePattern = key.GetValue("RingtonePattern") as string ?? Ringtones.DefaultKey;
             RingtonePatternComboBox.SelectedItem = RingtonePatternComboBox.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(item => string.Equals(item.Tag as string, ringtonePattern, StringComparison.Ordinal))
                 ?? RingtonePatternComboBox.Items[0];
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
 
         if (key.Length > 1 && key[0] == '0' && char.IsAsciiDigit(key[1]))
         {
-            return "+49" + key[1..];
+            return "+" + HomeCountryCode + key[1..];
         }
 
         return key;
@@ -483,17 +483,16 @@ public partial class MainWindow : Window
     /// <summary>
     /// The reverse of ComparableNumber for display: only numbers entered in international form ('+'
     /// or "00") and inside +49 are shown with a national leading zero, e.g. "+49301234" becomes
-    /// "0301234". Everything else is shown trimmed, as typed. Despite its name, wasLocal is true
-    /// exactly for international input.
+    /// "0301234". Everything else is shown trimmed, as typed.
     /// </summary>
     private static string DisplayNumber(string number)
     {
         var key = NormalizeDialNumber(number);
-        var wasLocal = key.StartsWith('+') || key.StartsWith("00", StringComparison.Ordinal);
+        var wasInternational = key.StartsWith('+') || key.StartsWith("00", StringComparison.Ordinal);
         var comparable = ComparableNumber(number);
-        var region = "+49";
+        var region = "+" + HomeCountryCode;
         // The length check stops a bare "+49" from turning into a lone "0".
-        return !wasLocal || !comparable.StartsWith(region, StringComparison.Ordinal) || comparable.Length <= region.Length
+        return !wasInternational || !comparable.StartsWith(region, StringComparison.Ordinal) || comparable.Length <= region.Length
             ? number.Trim()
             : '0' + comparable[region.Length..];
     }
@@ -848,7 +847,7 @@ public partial class MainWindow : Window
 
         var textByteCount = AcousticTextModem.GetTextByteCount(AcousticMessageTextBox.Text.Trim());
         // Bounded to 1–255 bytes of encoded text, the range the send button allows.
-        SendAcousticMessageButton.IsEnabled = manualChatReady && textByteCount > 0 && textByteCount <= 255;
+        SendAcousticMessageButton.IsEnabled = manualChatReady && textByteCount > 0 && textByteCount <= AcousticTextModem.MaximumTextBytes;
         if (visibilityChanged)
         {
             UpdateWindowSize();

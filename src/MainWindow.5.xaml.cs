@@ -330,7 +330,7 @@ public partial class MainWindow : Window
     }
 
     private string GetSelectedRingtoneKey()
-        => (RingtonePatternComboBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "Classic";
+        => (RingtonePatternComboBox.SelectedItem as ComboBoxItem)?.Tag as string ?? Ringtones.DefaultKey;
 
     /// <summary>
     /// Slider percent is mapped onto a maximum gain of 0.30, so 50 % gives 0.15.
@@ -854,6 +854,6 @@ public partial class MainWindow : Window
         // The handle exists now because this override runs after the native window was created.
         var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         var style = GetWindowLongPtr(handle, GwlStyle);
-        SetWindowLongPtr(handle, GwlStyle, style | 0x20000);
+        SetWindowLongPtr(handle, GwlStyle, style | WsMinimizeBox);
     }
 }

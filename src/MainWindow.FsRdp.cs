@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         // The sender name is cut one character at a time until its UTF-8 encoding is at most 63
         // bytes. Multi-byte characters such as umlauts count two bytes each, so fewer characters
         // fit.
-        while (Encoding.UTF8.GetByteCount(sender) > 63)
+        while (Encoding.UTF8.GetByteCount(sender) > AcousticTextModem.MaximumSenderBytes)
         {
             sender = sender.Substring(0, sender.Length - 1);
         }
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
 
     private bool TryHandleFsRdpInvitation(AcousticTextReceived received)
     {
-        if (!received.Message.Text.StartsWith("#FSRdpClient:ConnectToRoom:", StringComparison.Ordinal))
+        if (!received.Message.Text.StartsWith(FsRdpRoomInvitation.Prefix, StringComparison.Ordinal))
         {
             return false;
         }
@@ -476,7 +476,7 @@ public partial class MainWindow : Window
         invitation = null;
         // The caller has already checked the prefix, so parts[0] is the room id and the remaining
         // ";"-separated parts are key=value pairs.
-        string[] parts = text.Substring("#FSRdpClient:ConnectToRoom:".Length).Split(';');
+        string[] parts = text.Substring(FsRdpRoomInvitation.Prefix.Length).Split(';');
         if (!RoomIdText.TryNormalize(parts[0], out string roomId))
         {
             return false;
@@ -564,7 +564,7 @@ public partial class MainWindow : Window
                 // A linear fade of 220 samples at each end avoids clicks. At the 44100 Hz used in
                 // the sine this is 5 ms of ramp, a 110 ms tone and a 60 ms gap.
                 double envelope = Math.Min(1d, (double)Math.Min(i, toneSamples - 1 - i) / rampSamples);
-                samples[offset + i] = (float)(0.15 * envelope * Math.Sin(2 * Math.PI * frequency * i / 44100d));
+                samples[offset + i] = (float)(0.15 * envelope * Math.Sin(2 * Math.PI * frequency * i / HangupToneSampleRate));
             }
             offset += toneSamples + gapSamples;
         }

@@ -534,7 +534,7 @@ public partial class MainWindow
         // Any existing capability header is removed first (the header name is matched
         // case-insensitively), so the message carries exactly one copy.
         header.UnknownHeaders.RemoveAll(value => value.StartsWith(AcousticTextCapabilityHeader + ":", StringComparison.OrdinalIgnoreCase));
-        header.UnknownHeaders.Add($"{AcousticTextCapabilityHeader}: 1");
+        header.UnknownHeaders.Add($"{AcousticTextCapabilityHeader}: {AcousticTextCapabilityValue}");
         // The leading 'V' is stripped from the version. For example, "V1.4" yields
         // SoldeRioAgentPrefix + "1.4".
         var product = SoldeRioAgentPrefix + ApplicationVersion.TrimStart('V');
@@ -550,7 +550,7 @@ public partial class MainWindow
             // The header needs a non-empty name before the first colon, and the value after it
             // must be exactly "1" once trimmed. "Name: 1" matches; "Name: 1.0" does not.
             return separator > 0 && value[..separator].Trim().Equals(AcousticTextCapabilityHeader, StringComparison.OrdinalIgnoreCase)
-                && value[(separator + 1)..].Trim().Equals("1", StringComparison.OrdinalIgnoreCase);
+                && value[(separator + 1)..].Trim().Equals(AcousticTextCapabilityValue, StringComparison.OrdinalIgnoreCase);
         });
         bool bodyCapability = !string.IsNullOrWhiteSpace(body)
             && (body.Contains("a=x-solderio-acoustic-text:1", StringComparison.OrdinalIgnoreCase)
@@ -594,8 +594,8 @@ public partial class MainWindow
         var length = AcousticTextModem.GetTextByteCount(AcousticMessageTextBox.Text.Trim());
         // The counter shows the encoded byte count of the trimmed text against a 255-byte limit,
         // not the character count. It turns red when the limit is exceeded.
-        AcousticMessageCounterText.Text = $"{length}/{255}";
-        AcousticMessageCounterText.Foreground = length > 255
+        AcousticMessageCounterText.Text = $"{length}/{AcousticTextModem.MaximumTextBytes}";
+        AcousticMessageCounterText.Foreground = length > AcousticTextModem.MaximumTextBytes
             ? Brushes.Firebrick
             : new SolidColorBrush(Color.FromRgb(114, 125, 136));
         UpdateAcousticMessageControls();

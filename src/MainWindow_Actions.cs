@@ -37,7 +37,7 @@ namespace SoldeRio;
             // The message must encode to between 1 and 255 bytes as counted by AcousticTextModem.
             // It is also rejected when there is no mixer or no connected call. The typed text
             // stays in the box so the user can correct it.
-            if (_conferenceAudioMixer is null || !HasConnectedCalls || byteCount == 0 || byteCount > 255)
+            if (_conferenceAudioMixer is null || !HasConnectedCalls || byteCount == 0 || byteCount > AcousticTextModem.MaximumTextBytes)
             {
                 FlashInvalidTextBox(AcousticMessageTextBox);
                 AcousticMessageTextBox.Focus();
@@ -52,7 +52,7 @@ namespace SoldeRio;
 
             // The sender label is cut one char at a time until its UTF-8 form is at most 63 bytes.
             // For example, a 70-letter ASCII name ends up as its first 63 letters.
-            while (Encoding.UTF8.GetByteCount(senderLabel) > 63)
+            while (Encoding.UTF8.GetByteCount(senderLabel) > AcousticTextModem.MaximumSenderBytes)
             {
                 senderLabel = senderLabel[..^1];
             }
