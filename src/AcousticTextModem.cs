@@ -272,7 +272,7 @@ internal sealed class AcousticTextDecoder
     {
         // Starting from the state before this chunk means a frame that completes inside the chunk
         // still reports true.
-        var receiverKeepState = IsReceivingOrCarrier;
+        var receiving = IsReceivingOrCarrier;
         foreach (var sample in samples)
         {
             // The sample must be stored before detection, which reads the eight samples ending at
@@ -285,7 +285,7 @@ internal sealed class AcousticTextDecoder
                 {
                     var tone = DetectTone();
                     ConsumeFrameBit(tone.One ? 1 : 0);
-                    receiverKeepState = true;
+                    receiving = true;
                 }
             }
             else
@@ -314,13 +314,13 @@ internal sealed class AcousticTextDecoder
                     if (state.AlternatingRun >= 24)
                     {
                         _suppressUntilSample = Math.Max(_suppressUntilSample, _sampleIndex + 1000);
-                        receiverKeepState = true;
+                        receiving = true;
                     }
 
                     if (state.SyncBits == AcousticTextModem.SyncWord)
                     {
                         BeginFrame(phase);
-                        receiverKeepState = true;
+                        receiving = true;
                         // Once a phase locks, the remaining phases are not evaluated for this
                         // sample.
                         break;
@@ -330,13 +330,13 @@ internal sealed class AcousticTextDecoder
 
             if (IsReceivingOrCarrier)
             {
-                receiverKeepState = true;
+                receiving = true;
             }
 
             _sampleIndex++;
         }
 
-        return receiverKeepState;
+        return receiving;
     }
 
     private bool IsReceivingOrCarrier => _activePhase is not null || _sampleIndex < _suppressUntilSample;

@@ -221,7 +221,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
             port.SubmitPhoneFrame(normalized[channel]);
             roomFrames[channel] = NormalizeFrame(port.TakeRoomFrame());
         }
-        var acoustic = roomFrames.Count > 0;
+        var roomBridged = roomFrames.Count > 0;
 
         short[]? textFrame = null;
         var textTransmissionComplete = false;
@@ -255,7 +255,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
         var speakerFrame = textFrame is not null && !capabilityProbe
             ? new short[SamplesPerFrame]
             : privateChannel is null
-                ? acoustic ? new short[SamplesPerFrame] : Mix(normalized.Values)
+                ? roomBridged ? new short[SamplesPerFrame] : Mix(normalized.Values)
                 : Mix([normalized[privateChannel]]);
         var speakerBytes = new byte[speakerFrame.Length * 2];
         Buffer.BlockCopy(speakerFrame, 0, speakerBytes, 0, speakerBytes.Length);
@@ -272,7 +272,7 @@ internal sealed class ConferenceAudioMixer : IDisposable
                 ? new short[SamplesPerFrame]
                 : Mix(recipient == privateChannel
                     ? [localSamples]
-                    : (privateChannel is null && !acoustic ? new[] { localSamples } : [])
+                    : (privateChannel is null && !roomBridged ? new[] { localSamples } : [])
                         .Concat(normalized.Where(pair => pair.Key != recipient && pair.Key != privateChannel && (!roomFrames.ContainsKey(recipient) || !roomFrames.ContainsKey(pair.Key))).Select(pair => pair.Value))
                         .Concat(roomFrames.TryGetValue(recipient, out var roomFrame) ? [roomFrame] : [])
                         .Concat(holdMusic is not null ? [holdMusic] : []));

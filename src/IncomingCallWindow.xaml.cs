@@ -44,12 +44,12 @@ public partial class IncomingCallWindow : System.Windows.Window
 
     private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
     {
-        var wa = System.Windows.SystemParameters.WorkArea;
+        var workArea = System.Windows.SystemParameters.WorkArea;
         // ActualWidth is only known after layout, which is why positioning happens in Loaded
         // rather than the constructor; the window sits 18 pixels in from the top-right work-area
         // corner.
-        Left = wa.Right - ActualWidth - 18;
-        Top = wa.Top + 18;
+        Left = workArea.Right - ActualWidth - 18;
+        Top = workArea.Top + 18;
         Activate();
         if (_voiceControlEnabled)
         {

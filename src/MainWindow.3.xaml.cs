@@ -749,7 +749,7 @@ public partial class MainWindow : Window
             var result = await _phone.Answer(incomingCall, mediaSession);
             // Read after the await: if conference legs already exist, the call joins them and the
             // duration timer keeps its current start.
-            var joinObserver = _conferenceLegs.Count > 0;
+            var joinsConference = _conferenceLegs.Count > 0;
             _incomingCall = null;
             _incomingCallSupportsAcousticText = false;
             _incomingCallNumber = null;
@@ -762,7 +762,7 @@ public partial class MainWindow : Window
             {
                 if (_primaryCallHistoryId is { } primaryHistoryId)
                     CallHistory.MarkConnected(primaryHistoryId);
-                if (!joinObserver) StartCallDuration(incomingNumber);
+                if (!joinsConference) StartCallDuration(incomingNumber);
                 OfferAddUnknownCaller(incomingNumber);
             }
             else

@@ -557,10 +557,10 @@ public partial class MainWindow : Window
         ContactFilterTextBox.Clear();
         LoadContacts();
         _closePhonebookAfterSave = closeAfterSave;
-        var normalizedNumber = number.Trim();
-        var existingContact = NormalizeDialNumber(normalizedNumber).Length == 0
+        var trimmedNumber = number.Trim();
+        var existingContact = NormalizeDialNumber(trimmedNumber).Length == 0
             ? null
-            : FindContact(normalizedNumber);
+            : FindContact(trimmedNumber);
 
         PhonebookLayer.Visibility = Visibility.Visible;
         if (existingContact is not null)
@@ -575,7 +575,7 @@ public partial class MainWindow : Window
             ContactsListBox.SelectedItem = null;
             _selectedContactKey = null;
             ContactNameTextBox.Text = suggestedName?.Trim() ?? string.Empty;
-            ContactNumberTextBox.Text = normalizedNumber;
+            ContactNumberTextBox.Text = trimmedNumber;
             ContactNameTextBox.Focus();
             ContactNameTextBox.SelectAll();
         }
@@ -690,16 +690,16 @@ public partial class MainWindow : Window
         var isNewContact = _selectedContactKey is null;
         try
         {
-            using var key2 = Registry.CurrentUser.CreateSubKey(ContactsRegistryPath);
+            using var root = Registry.CurrentUser.CreateSubKey(ContactsRegistryPath);
             // Editing a number changes the key, so the old subkey is removed before the new one is
             // written. Otherwise the contact would exist twice. When the key is unchanged, the
             // existing subkey is simply overwritten.
             if (_selectedContactKey is not null && _selectedContactKey != key)
             {
-                key2.DeleteSubKeyTree(_selectedContactKey, false);
+                root.DeleteSubKeyTree(_selectedContactKey, false);
             }
 
-            using var contactKey = key2.CreateSubKey(key);
+            using var contactKey = root.CreateSubKey(key);
             contactKey.SetValue("Name", name, RegistryValueKind.String);
             contactKey.SetValue("Number", number, RegistryValueKind.String);
             _selectedContactKey = key;

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         AcousticMessagePanel.Visibility = Visibility.Collapsed;
         // The number is captured before the field is cleared, because clearing it first would lose
         // the value restored into the destination box below.
-        var normalizedCallerNumber = _currentCallNumber;
+        var previousCallNumber = _currentCallNumber;
         _currentCallNumber = null;
         _callDurationTimer.Stop();
         _callDuration.Reset();
@@ -49,9 +49,9 @@ public partial class MainWindow : Window
 
         // Keep the number of the previous call visible after hangup so it
         // can be dialled again immediately.
-        if (!string.IsNullOrWhiteSpace(normalizedCallerNumber))
+        if (!string.IsNullOrWhiteSpace(previousCallNumber))
         {
-            DestinationTextBox.Text = normalizedCallerNumber;
+            DestinationTextBox.Text = previousCallNumber;
             DestinationTextBox.CaretIndex = DestinationTextBox.Text.Length;
         }
         RefreshConferenceContacts();

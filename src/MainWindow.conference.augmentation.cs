@@ -33,7 +33,6 @@ public partial class MainWindow
         // earlier step has added, so their order decides which state wins for a key.
         var renderedKeys = new HashSet<string>();
         var privateKey = _privateCall?.Contact.Key ?? string.Empty;
-        var privateActive = _privateCall is not null;
         var rows = new List<(ContactEntry Contact, ConferenceRowState State)>();
         foreach (var contact in _contacts)
         {
@@ -101,9 +100,7 @@ public partial class MainWindow
             .ThenBy(row => row.Contact.Name, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(row => row.Contact.Number, StringComparer.CurrentCultureIgnoreCase))
         {
-            var contact = row.Contact;
-            var state = row.State;
-            AddConferenceContactRow(contact, state);
+            AddConferenceContactRow(row.Contact, row.State);
         }
     }
 

@@ -630,10 +630,10 @@ public partial class MainWindow : Window
     private List<(VoIPMediaSession Session, string Name)> GetBridgeableCalls()
     {
         var calls = new List<(VoIPMediaSession, string)>();
-        var private_ = _privateCall?.MediaSession;
+        var privateSession = _privateCall?.MediaSession;
         // The private call's session is never bridged, whether it is the main session or a
         // conference leg, so that call stays out of the room.
-        if (_callActive && _mediaSession != null && !ReferenceEquals(_mediaSession, private_))
+        if (_callActive && _mediaSession != null && !ReferenceEquals(_mediaSession, privateSession))
         {
             // The name falls back from the primary number to the current number to the literal
             // "Telefon".
@@ -643,7 +643,7 @@ public partial class MainWindow : Window
 
         foreach (var leg in _conferenceLegs.Values)
         {
-            if (!ReferenceEquals(leg.MediaSession, private_))
+            if (!ReferenceEquals(leg.MediaSession, privateSession))
             {
                 // A contact whose name is empty or just repeats the number is shown by its
                 // formatted number instead.

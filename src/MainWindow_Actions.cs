@@ -574,7 +574,7 @@ namespace SoldeRio;
             if (_callActive && _phone is not null)
             {
                 // DTMF ist für "#" = 0xB und "*" = 0xA (RFC 4733)
-                byte event_id = digit switch
+                byte dtmfEvent = digit switch
                 {
                     "*" => 10,
                     "#" => 11,
@@ -583,7 +583,7 @@ namespace SoldeRio;
 
                 try
                 {
-                    await _phone.SendDtmf(event_id);
+                    await _phone.SendDtmf(dtmfEvent);
                     AppendDiagnostic($"DTMF gesendet: {digit}");
                 }
                 catch (Exception ex)
@@ -725,10 +725,10 @@ namespace SoldeRio;
         {
             // A fresh brush is created on every call so the animation never touches a shared
             // brush. FillBehavior.Stop returns it to white afterwards.
-            SolidColorBrush originalBrush = new(Colors.White);
-            textBox.Background = originalBrush;
+            SolidColorBrush flashBrush = new(Colors.White);
+            textBox.Background = flashBrush;
             // AutoReverse with two repeats gives two red pulses of 360 ms each, 720 ms in all.
-            originalBrush.BeginAnimation(
+            flashBrush.BeginAnimation(
                 SolidColorBrush.ColorProperty,
                 new ColorAnimation(
                     Colors.White,
