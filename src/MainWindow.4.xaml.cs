@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
         var account = new SipAccount(_routerProfile, server, username, AuthUsernameTextBox.Text, password);
         _registrationInProgress = true;
-        SetRegistrationState(false, $"Anmeldung {SipRouterProfiles.ToPhrase(account.Profile)} …", WpfObjectFactory.FrozenColor(225, 172, 23));
+        SetRegistrationState(false, $"Anmeldung {SipRouterProfiles.ToPhrase(account.Profile)} …", WpfObjectFactory.FrozenBrush(225, 172, 23));
         AppendDiagnostic($"Anmeldung als {username} bei {server} ({SipRouterProfiles.DisplayName(account.Profile)}).");
         // Only a hint for the diagnostics, so the registration does not wait for the lookup.
         _ = WarnIfServerOutsideLanAsync(account);
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             AppendDiagnostic($"SIP konnte nicht gestartet werden: {ex.GetType().Name}: {ex.Message}");
             _registrationInProgress = false;
             ShutdownSip();
-            SetRegistrationState(false, "Nicht angemeldet", WpfObjectFactory.FrozenColor(209, 60, 60));
+            SetRegistrationState(false, "Nicht angemeldet", WpfObjectFactory.FrozenBrush(209, 60, 60));
             SetCallStatus($"SIP konnte nicht gestartet werden: {ex.Message}");
         }
     }
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             SetCallStatus("Bereit für Anrufe.");
         }
 
-        SetRegistrationState(true, $"Angemeldet {SipRouterProfiles.AtPhrase(account.Profile)}", WpfObjectFactory.FrozenColor(23, 147, 74));
+        SetRegistrationState(true, $"Angemeldet {SipRouterProfiles.AtPhrase(account.Profile)}", WpfObjectFactory.FrozenBrush(23, 147, 74));
     }
 
     /// <summary>
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
             ShutdownSip();
         }
 
-        SetRegistrationState(false, text, WpfObjectFactory.FrozenColor(209, 60, 60));
+        SetRegistrationState(false, text, WpfObjectFactory.FrozenBrush(209, 60, 60));
         SetCallStatus(response is null
             ? SipRouterProfiles.TimeoutHint(profile)
             : $"{text}: {FormatResponse(response)}. Benutzername und Kennwort prüfen.");
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
     {
         var profile = _activeAccount?.Profile ?? _routerProfile;
         ShutdownSip(unregister: true);
-        SetRegistrationState(false, $"Abgemeldet {SipRouterProfiles.FromPhrase(profile)}", WpfObjectFactory.FrozenColor(209, 60, 60));
+        SetRegistrationState(false, $"Abgemeldet {SipRouterProfiles.FromPhrase(profile)}", WpfObjectFactory.FrozenBrush(209, 60, 60));
         SetCallStatus("Abgemeldet.");
     }
 

@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         while (DateTime.UtcNow - probeStarted < SoldeRioProbeTimeout)
         {
             ConferenceAudioMixer mixer = _conferenceAudioMixer;
-            if (mixer == null || GetBridgeableCalls().All(call => mixer.SupportsAcousticText(call.Item1)))
+            if (mixer == null || GetBridgeableCalls().All(call => mixer.SupportsAcousticText(call.Session)))
             {
                 return;
             }
@@ -298,16 +298,16 @@ public partial class MainWindow : Window
         }
     }
 
-    private List<(VoIPMediaSession, string)> GetInvitableCalls()
+    private List<(VoIPMediaSession Session, string Name)> GetInvitableCalls()
     {
         ConferenceAudioMixer mixer = _conferenceAudioMixer;
         if (mixer != null)
         {
             // Only calls already confirmed to support acoustic text are invited. With no mixer the
             // list is empty.
-            return GetBridgeableCalls().Where(call => mixer.SupportsAcousticText(call.Item1)).ToList();
+            return GetBridgeableCalls().Where(call => mixer.SupportsAcousticText(call.Session)).ToList();
         }
-        return new List<(VoIPMediaSession, string)>();
+        return new List<(VoIPMediaSession Session, string Name)>();
     }
 
     private List<string> SendFsRdpInvitation(FsRdpRoomInvitation invitation)

@@ -7,7 +7,7 @@ internal static class WpfObjectFactory
     /// <summary>
     /// A frozen brush is read-only and can be shared between windows and threads.
     /// </summary>
-    public static SolidColorBrush FrozenColor(byte red, byte green, byte blue)
+    public static SolidColorBrush FrozenBrush(byte red, byte green, byte blue)
     {
         var brush = new SolidColorBrush(Color.FromRgb(red, green, blue));
         brush.Freeze();
